@@ -1,4 +1,3 @@
-using Android.App;
 using System.Reflection;
 using System.Runtime.InteropServices;
 

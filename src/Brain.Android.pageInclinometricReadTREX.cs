@@ -10,8 +10,6 @@ namespace Brain
     using Plugin.Geolocator;
     using Plugin.Geolocator.Abstractions;
     using Plugin.SimpleAudioPlayer.Abstractions;
-    using Plugin.CurrentActivity;
-    using Android;
     using Plugin.Media;
     using Plugin.Media.Abstractions;
     using SkiaSharp.Views.Forms;
@@ -88,15 +86,15 @@ namespace Brain
                 test.Status.CurrentRun = firstRun;
             }
 
-            // END_TO_HEAD draws top to bottom and HEAD_TO_END bottom to top. Run_Selected applies
+            // END_TO_HEAD fills from the bottom and HEAD_TO_END from the top. Run_Selected applies
             // the same mapping when the direction changes.
             depthView = new DepthMeter(
                 test.Direction==InclinometricTest.DIRECTION.END_TO_HEAD 
-                ? DepthMeter.MODE.TOP_TO_BOTTOM 
-                : DepthMeter.MODE.BOTTOM_TO_TOP,
+                ? DepthMeter.MODE.BOTTOM 
+                : DepthMeter.MODE.TOP,
                 test.DepthUnit == InclinometricTest.DEPTHUNIT.FEET
                 ? DepthMeter.UNIT.FEET
-                : DepthMeter.UNIT.METERS,
+                : DepthMeter.UNIT.METER,
                  0,
                  test.Length,
                  test.StepLength,
@@ -392,8 +390,8 @@ namespace Brain
                 DepthMeter.RUN_STEP run_Step = new DepthMeter.RUN_STEP(index, 
                     r.ToString(),
                     test.Direction == InclinometricTest.DIRECTION.END_TO_HEAD
-                        ? DepthMeter.MODE.TOP_TO_BOTTOM
-                        : DepthMeter.MODE.BOTTOM_TO_TOP,
+                        ? DepthMeter.MODE.BOTTOM
+                        : DepthMeter.MODE.TOP,
                     steps);
                 runsStep.Add(run_Step);
             }
@@ -456,12 +454,12 @@ namespace Brain
         }
         
         /// <summary>
-        /// Picking A0 in the selection page goes straight to save. Any other run starts again at
+        /// Picking "save and exit" (NONE) in the selection page goes straight to save. Any other run starts again at
         /// step 0.
         /// </summary>
         private void Run_Selected(object sender, pageInclinometricReadRunSelection.InclinometricReadRunSelectedEventArgs e)
         {
-            if (e.Run == InclinometricTest.RUN.A0)
+            if (e.Run == InclinometricTest.RUN.NONE)
             {
                 bSave_Clicked(null, null);
                 return;
@@ -477,7 +475,7 @@ namespace Brain
             if (e.Run == InclinometricTest.RUN.SPIRALOMETRIC_UP || e.Run == InclinometricTest.RUN.TREX_UP )
                 test.Direction = InclinometricTest.DIRECTION.END_TO_HEAD;
 
-            depthView.Mode = test.Direction == InclinometricTest.DIRECTION.END_TO_HEAD ? DepthMeter.MODE.TOP_TO_BOTTOM : DepthMeter.MODE.BOTTOM_TO_TOP;
+            depthView.Mode = test.Direction == InclinometricTest.DIRECTION.END_TO_HEAD ? DepthMeter.MODE.BOTTOM : DepthMeter.MODE.TOP;
             Console.WriteLine(depthView.Mode);
             Update();
         }

@@ -1038,6 +1038,17 @@ namespace Brain {
         }
 
         public class Sensor {
+            // Codes of UNITSV2 for the inclination units.
+            public static class UNITS {
+                public const ushort INCLINATIONMRAD = 26;
+                public const ushort INCLINATIONSIN = 27;
+                public const ushort INCLINATIONDEGREE = 28;
+                public const ushort INCLINATIONTAN = 32;
+                public const ushort INCLINATIONINVERSETAN = 33;
+                public const ushort INCLINATIONMM2000 = 34;
+                public const ushort SPIRALOMETRIC = 28;
+            }
+
             public static CFG_SENSOR_UNIT[] UNITSV2 = {     new CFG_SENSOR_UNIT( 0, string.Empty, 0 ),
 
                                                             new CFG_SENSOR_UNIT( 1, "mV", 2 ),

@@ -28,7 +28,7 @@ namespace Brain
             // Timeout is stored in seconds but edited in minutes; integer division drops the
             // remainder, so 150 s shows as 2.
             edtTimeout.Text = (device.Timeout / 60).ToString();
-            pBattery.SelectedIndex = device.BatteryType;
+            pBattery.SelectedIndex = (int)device.BatteryType;
             if (device.BatteryLevels.Length > 0) edtBatteryLevel1.Text = device.BatteryLevels[0].ToString();
             if (device.BatteryLevels.Length > 1) edtBatteryLevel2.Text = device.BatteryLevels[1].ToString();
             if (device.BatteryLevels.Length > 2) edtBatteryLevel3.Text = device.BatteryLevels[2].ToString();

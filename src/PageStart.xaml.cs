@@ -94,7 +94,7 @@ namespace Brain
             string url = "https://www.vendor.example/products/inclinometers-and-tiltmeters/item/b-r-a-in-mems-inclinometer-system.html";
             switch (Settings.Language)
             {
-                case Settings.LANGUAGE.en:
+                case Settings.LANGUAGE.ITALIAN:
                     url = "https://www.vendor.example/it/prodotti/inclinometri-e-tiltmetri/item/B.R.A.IN%20-%20Sistema%20inclinometrico%20digitale%20MEMS.html";
                     break;
             }

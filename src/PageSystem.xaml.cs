@@ -1,48 +1,52 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using SkiaSharp;
 using System;
-using System.Globalization;
-using System.Timers;
 using System.Threading.Tasks;
-using Com.Talrano.Java.Android.Packet;
-using Com.Talrano.Java.Android.Utility;
-using Xamarin.Forms.Internals;
-using Brain.Database;
 using Plugin.DeviceInfo;
-using Brain.Classes;
-using Plugin.Settings;
 
 namespace Brain
 {
     public partial class PageSystem : ContentPage
     {
-        public PageSystem()
+        /// <summary>
+        /// Cleared to end the refresh loop; set again each time the page appears.
+        /// </summary>
+        public static bool running = false;
+        public BrainDevice device;
+
+        private StackLayout slBrain, slProbe;
+        private Label lBrainSerial, lBrainTemperature, lBrainHumidity, lBrainFirmwareVersion, lBrainBatteryType, lBrainBatteryValue, lBrainProbeSupply, lBrainBlueTooth;
+        private Label lProbeSerial, lProbeTemperature, lProbeHumidity, lProbeFirmwareVersion, lProbeHardwareVersion, lProbeSupply, lProbeCalibrationDate, lProbeUnit;
+        private Label lDevicePlatform, lDeviceVersion, lDeviceManufacturer, lDeviceModel, lDeviceType, lAppVersion;
+        private Button bTalraNo;
+
+        /// <summary>
+        /// device is null when nothing is connected. From the system flow (system true) the toolbar
+        /// arrow opens the Brain's configuration; in a survey the caller hooks it.
+        /// </summary>
+        public PageSystem(BrainDevice device, bool system)
         {
+            this.device = device;
             InitializeComponent();
-
-            // The extra top padding is applied only when the safe-area option is turned on.
-            if (CrossSettings.Current.GetValueOrDefault(Settings.KeyGeneral_UseAppAreaSafe, false))
-                slMain.Padding = new Thickness(8, 18, 8, 0);
-            else
-                slMain.Padding = new Thickness(8, 0, 8, 0);
-
-            if (CrossSettings.Current.GetValueOrDefault(Settings.KeyGeneral_UseScrollableUI, false) == true)
+            Brain.Visual.Utilities.fixTitleBar(this);
+            if (system && device != null)
             {
-                slBrain.IsVisible = false;
-                slProbe.IsVisible = false;
-                // In scroll mode the station and probe sections are hidden and the system view is
-                // chosen through scroll mode.
-                SetScrollMode("SYSTEM");
+                ((MenuItem)ToolbarItems[0]).Clicked += async (s, e) => await Navigation.PushAsync(new BrainWrite(device));
             }
-            else if (CrossSettings.Current.GetValueOrDefault(Settings.KeyGeneral_UseScrollableUI, true) == false)
-            {
-                SetFixedMode();
-            }
+        }
 
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
             // Avvia le routine sempre a 1 secondo
+            running = true;
             Task.Run(() => UpdateGageResults());
+        }
 
+        protected override void OnDisappearing()
+        {
+            running = false;
+            base.OnDisappearing();
         }
 
         private void InitializeComponent()
@@ -184,72 +188,26 @@ namespace Brain
         /// </summary>
         private async void UpdateGageResults()
         {
-            // The loop has no exit condition and keeps polling for as long as the process lives,
-            // even after the page is closed.
-            while (true)
+            // The loop ends when running is cleared (the page is left or a caller clears it).
+            while (running)
             {
                 // Informazioni dalla stazione
-                if (SingletonBrainCommunication.GetInstance().deviceAndroidObj != null)
+                if (device != null)
                 {
-                    if (SingletonBrainCommunication.GetInstance().deviceAndroidObj.IsDevicePaired)
+                    // The loop runs off the UI thread, so every label change is posted
+                    // to the main thread; writing the labels directly from here would
+                    // touch views from a background thread.
+                    Device.BeginInvokeOnMainThread(() =>
                     {
-                        if (SingletonBrainCommunication.GetInstance().deviceAndroidObj.IsDeviceConnected)
-                        {
-                            // When the station is connected but returns no report, the labels keep
-                            // their last values instead of being reset to "---".
-                            var brainReport = await SingletonBrainCommunication.GetInstance().deviceAndroidObj.RequestBrainSystemInfo();
-
-                            if (brainReport != null)
-                            {
-                                double dBatt=0;
-                                // The firmware may report the voltage with a comma decimal
-                                // separator; replacing it and parsing with the invariant culture
-                                // gives the same result on any phone locale, e.g. "3,72" becomes
-                                // 3.72.
-                                if (!double.TryParse(brainReport.batteryValue.Replace(",","."), NumberStyles.Float, CultureInfo.InvariantCulture, out dBatt))
-                                    dBatt = 0;
-
-                                // A failed parse and a true zero both end here and are shown and
-                                // stored as -9.9 V, so a reading of -9.9 means no usable value
-                                // rather than an empty battery.
-                                if (dBatt == 0.0)
-                                    dBatt = -9.9;
-
-                                // The loop runs off the UI thread, so every label change is posted
-                                // to the main thread; writing the labels directly from here would
-                                // touch views from a background thread.
-                                Device.BeginInvokeOnMainThread(() =>
-                                {
-                                    lBrainSerial.Text = brainReport.serialNumber;
-                                    lBrainTemperature.Text = brainReport.temperature + " °C";
-                                    lBrainHumidity.Text = brainReport.humidity + " %";
-                                    lBrainFirmwareVersion.Text = brainReport.firmwareVersion;
-                                    lBrainBatteryType.Text = brainReport.batteryType;
-                                    lBrainBatteryValue.Text = dBatt + " V";
-                                    lBrainProbeSupply.Text = brainReport.probeSupply;
-                                });
-
-                                // Adatta la grafica
-                                SingletonBrainCommunication.GetInstance().deviceAndroidObj.BatteryLevel = dBatt;
-                                SingletonBrainCommunication.GetInstance().deviceAndroidObj.ProbeSupply= brainReport.probeSupply;
-                            }
-                        }
-                    }
-                    else
-                    {
-                        // A station that is present but unpaired is shown the same way as a
-                        // missing one: every field reads "---".
-                        Device.BeginInvokeOnMainThread(() =>
-                        {
-                            lBrainSerial.Text = "---";
-                            lBrainTemperature.Text = "---";
-                            lBrainHumidity.Text = "---";
-                            lBrainFirmwareVersion.Text = "---";
-                            lBrainBatteryType.Text = "---";
-                            lBrainBatteryValue.Text = "---";
-                            lBrainProbeSupply.Text = "---";
-                        });
-                    }
+                        lBrainSerial.Text = device.Serial;
+                        lBrainTemperature.Text = device.TemperatureValue + " °C";
+                        lBrainHumidity.Text = device.HumidityValue + " %";
+                        lBrainFirmwareVersion.Text = device.Version.ToString();
+                        lBrainBatteryType.Text = device.BatteryType.ToString();
+                        lBrainBatteryValue.Text = device.BatteryValue + " V (" + device.BatteryPValue + " %)";
+                        lBrainProbeSupply.Text = device.ProbeSupplyValue + " V";
+                        lBrainBlueTooth.Text = device.BlueTooth;
+                    });
                 }
                 else
                 {
@@ -266,44 +224,19 @@ namespace Brain
                 }
 
                 // Informazioni dalla probe
-                if (SingletonBrainCommunication.GetInstance().probeAndroidObj != null)
+                if (device != null && device.Probe != null)
                 {
-                    if (SingletonBrainCommunication.GetInstance().probeAndroidObj.IsDevicePaired)
+                    Device.BeginInvokeOnMainThread(() =>
                     {
-                        if (SingletonBrainCommunication.GetInstance().probeAndroidObj.IsDeviceConnected)
-                        {
-                            var probeReport = await SingletonBrainCommunication.GetInstance().probeAndroidObj.RequestProbeSystemInfo();
-
-                            if (probeReport != null)
-                            {
-                                Device.BeginInvokeOnMainThread(() =>
-                                {
-                                    lProbeSerial.Text = probeReport.serialNumber;
-                                    lProbeTemperature.Text = probeReport.temperature + " °C";
-                                    lProbeHumidity.Text = probeReport.humidity + " %";
-                                    lProbeFirmwareVersion.Text = probeReport.firmwareVersion;
-                                    lProbeHardwareVersion.Text = probeReport.hardwareVersion;
-                                    lProbeSupply.Text = probeReport.probeSupply;
-                                    lProbeCalibrationDate.Text = probeReport.calibrationDate;
-                                    lProbeUnit.Text = probeReport.probeUnit;
-                                });
-                            }
-                        }
-                    }
-                    else
-                    {
-                        Device.BeginInvokeOnMainThread(() =>
-                        {
-                            lProbeSerial.Text = "---";
-                            lProbeTemperature.Text = "---";
-                            lProbeHumidity.Text = "---";
-                            lProbeFirmwareVersion.Text = "---";
-                            lProbeHardwareVersion.Text = "---";
-                            lProbeSupply.Text = "---";
-                            lProbeCalibrationDate.Text = "---";
-                            lProbeUnit.Text = "---";
-                        });
-                    }
+                        lProbeSerial.Text = device.Probe.Serial;
+                        lProbeTemperature.Text = device.Probe.Temperature + " °C";
+                        lProbeHumidity.Text = device.Probe.Humidity + " %";
+                        lProbeFirmwareVersion.Text = device.Probe.Version.ToString();
+                        lProbeHardwareVersion.Text = device.Probe.Hardware.ToString();
+                        lProbeSupply.Text = device.Probe.Supply + " V";
+                        lProbeCalibrationDate.Text = device.Probe.Calibration.ToShortDateString();
+                        lProbeUnit.Text = device.Probe.Channels.Count > 0 ? device.Probe.Channels[0].Unit.Label : "---";
+                    });
                 }
                 else
                 {
@@ -327,12 +260,9 @@ namespace Brain
                     lDeviceVersion.Text = CrossDeviceInfo.Current.Version;
                     lDeviceManufacturer.Text = CrossDeviceInfo.Current.Manufacturer;
                     lDeviceModel.Text = CrossDeviceInfo.Current.Model;
-                    lDeviceType.Text = CrossDeviceInfo.Current.DeviceType.ToString();
+                    lDeviceType.Text = CrossDeviceInfo.Current.Idiom.ToString();
 
-                    lAppVersion.Text = AppVersion.Release;
-
-                    // Abilita il developer
-                    bTalraNo.IsVisible = CrossSettings.Current.GetValueOrDefault(Settings.KeyGeneral_EnableDeveloper,false);
+                    lAppVersion.Text = CrossDeviceInfo.Current.AppVersion;
                 });
 
                 // Attendi 1s
@@ -342,20 +272,14 @@ namespace Brain
 
         private async void bTalraNo_Clicked(object sender, EventArgs e)
         {
-            await Navigation.PushModalAsync(new PageTalraNo());
         }
 
         /// <summary>
-        /// Tapping the app version plays a sound and then closes the top modal page.
+        /// Tapping the app version plays a sound.
         /// </summary>
-        private async void TapGestureRecognizer_Tapped(object sender, EventArgs e)
+        private void TapGestureRecognizer_Tapped(object sender, EventArgs e)
         {
-            await Task.Run(async () =>
-            {
-                SingletonAudioPlayer.GetInstance().PlaySimpleFat();
-
-                await Navigation.PopModalAsync();
-            });
+            Plugin.SimpleAudioPlayer.CrossSimpleAudioPlayer.Current.Play();
         }
     }
 }

@@ -229,9 +229,9 @@ namespace Brain
                             step.SetAttributeValue("A", text);
                         }
                         break;
-                    case InclinometricTest.RUN.C1:
-                    case InclinometricTest.RUN.C2:
-                        // C1/C2 reads are assumed to hold at least three values (mm, mVA, mVB)
+                    case InclinometricTest.RUN.TREX_UP:
+                    case InclinometricTest.RUN.TREX_DOWN:
+                        // TREX reads are assumed to hold at least three values (mm, mVA, mVB)
                         // once the first one is present. With only one or two values, the second
                         // or third index throws.
                         if (index < read.Values.Length)
@@ -821,8 +821,8 @@ namespace Brain
 
             string content = string.Empty;
 
-            // Run value 5 always exports XML, whatever mode is set.
-            if(u.Run == 5)
+            // TREX tubes (run values 4 and 5) always export XML, whatever mode is set.
+            if(u.Run == 4 || u.Run == 5)
             {
                 content = XML(s, u, t, r);
             }
@@ -832,7 +832,7 @@ namespace Brain
                 // shared.
                 switch (mode)
                 {
-                    case (EXPORT_MODE.ORIGINAL):
+                    case (EXPORT_MODE.XML):
                         content = XML(s, u, t, r);
                         break;
                     case (EXPORT_MODE.ARCHIMEDE):

@@ -83,7 +83,7 @@ namespace Brain
 			this.timeout = timeout;
 			InitializeComponent();
 
-			Visual.Utilities.fixTitleBar(this);
+			Brain.Visual.Utilities.fixTitleBar(this);
 
 			// reset device list
 			stackDevices.Children.Clear();

@@ -38,7 +38,7 @@ namespace Brain {
         static bool lostMessageShown = false;
 
         BUTTONS_COLOR buttons_color;
-        Plugin.SimpleAudioPlayer.ISimpleAudioPlayer player;
+        Plugin.SimpleAudioPlayer.Abstractions.ISimpleAudioPlayer player;
 
         bool mono;
 
@@ -209,8 +209,8 @@ namespace Brain {
                 test.Status.CurrentRun = firstRun;
             }
             InclinometricReadTemplate.DepthView = new DepthMeter(
-                test.Direction == InclinometricTest.DIRECTION.END_TO_HEAD ? DepthMeter.MODE.END_TO_HEAD : DepthMeter.MODE.HEAD_TO_END,
-                test.DepthUnit == InclinometricTest.DEPTHUNIT.FEET ? DepthMeter.UNIT.FEET : DepthMeter.UNIT.METERS,
+                test.Direction == InclinometricTest.DIRECTION.END_TO_HEAD ? DepthMeter.MODE.BOTTOM : DepthMeter.MODE.TOP,
+                test.DepthUnit == InclinometricTest.DEPTHUNIT.FEET ? DepthMeter.UNIT.FEET : DepthMeter.UNIT.METER,
                 0.0,
                 test.Length,
                 test.StepLength,
@@ -242,10 +242,10 @@ namespace Brain {
 
             // A press routed through the dispatcher acts like tapping Read, with the same enable
             // checks.
-            Helpers.Dispatcher.ButtonPressed += Dispatcher_ButtonPressed;
+            Brain.Dispatcher.ButtonPressed += Dispatcher_ButtonPressed;
         }
 
-        void Dispatcher_ButtonPressed(object sender, Helpers.Dispatcher.ButtonPressedEventArgs e) {
+        void Dispatcher_ButtonPressed(object sender, Brain.Dispatcher.ButtonPressedEventArgs e) {
             Device_ButtonPressed(this);
         }
 
@@ -407,8 +407,8 @@ namespace Brain {
         }
 
         void Device_ButtonPressed(object sender) {
-            // Hardware button presses go through the same checks as a tap.
-            bRead_Clicked(null, null);
+            // Hardware button presses go through the same checks as a tap, on the UI thread.
+            Device.BeginInvokeOnMainThread(() => bRead_Clicked(null, null));
         }
 
         /// <summary>
@@ -596,7 +596,7 @@ namespace Brain {
                 return double.NaN;
             }
 
-            for (int i = 0; i < device.Probe.Channels.Length; ++i) {
+            for (int i = 0; i < device.Probe.Channels.Count; ++i) {
                 // Channel index 12 is read directly when present. Otherwise the lookup by unit
                 // label is used. The same pattern applies to indices 13 and 14 below.
                 if (device.Probe.Channels[i].Index == 12)
@@ -610,7 +610,7 @@ namespace Brain {
                 return double.NaN;
             }
 
-            for (int i = 0; i < device.Probe.Channels.Length; ++i) {
+            for (int i = 0; i < device.Probe.Channels.Count; ++i) {
                 if (device.Probe.Channels[i].Index == 13)
                     return device.Probe.Channels[i].Value;
             }
@@ -622,7 +622,7 @@ namespace Brain {
                 return double.NaN;
             }
 
-            for (int i = 0; i < device.Probe.Channels.Length; ++i) {
+            for (int i = 0; i < device.Probe.Channels.Count; ++i) {
                 if (device.Probe.Channels[i].Index == 14)
                     return device.Probe.Channels[i].Value;
             }
@@ -879,7 +879,7 @@ namespace Brain {
                     if (testRun == runDone) break;
                     ++runPos;
                 }
-                DepthMeter.RUN_STEP runStep = new DepthMeter.RUN_STEP(runPos, runDone.ToString(), test.Direction == InclinometricTest.DIRECTION.END_TO_HEAD ? DepthMeter.MODE.END_TO_HEAD : DepthMeter.MODE.HEAD_TO_END, stepsDone);
+                DepthMeter.RUN_STEP runStep = new DepthMeter.RUN_STEP(runPos, runDone.ToString(), test.Direction == InclinometricTest.DIRECTION.END_TO_HEAD ? DepthMeter.MODE.BOTTOM : DepthMeter.MODE.TOP, stepsDone);
                 runsSteps.Add(runStep);
             }
             ushort currentRunPosition = 0;
@@ -1022,7 +1022,7 @@ namespace Brain {
                 if (e.Run == InclinometricTest.RUN.SPIRALOMETRIC_UP || e.Run == InclinometricTest.RUN.TREX_UP) {
                     test.Direction = InclinometricTest.DIRECTION.END_TO_HEAD;
                 }
-                InclinometricReadTemplate.DepthView.Mode = test.Direction == InclinometricTest.DIRECTION.END_TO_HEAD ? DepthMeter.MODE.END_TO_HEAD : DepthMeter.MODE.HEAD_TO_END;
+                InclinometricReadTemplate.DepthView.Mode = test.Direction == InclinometricTest.DIRECTION.END_TO_HEAD ? DepthMeter.MODE.BOTTOM : DepthMeter.MODE.TOP;
 
                 Update();
             }

@@ -1,5 +1,4 @@
 using System;
-using Brain.Classi;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -51,7 +51,7 @@ namespace Brain
 		{
             position = null;
             InitializeComponent ();
-            Visual.Utilities.fixTitleBar(this, null);
+            Brain.Visual.Utilities.fixTitleBar(this, null);
             site = null;
             tube = null;
             testReference = null;
@@ -95,9 +95,9 @@ namespace Brain
 
         void R_Selected(object sender, pageInclinometricReadRunSelection.InclinometricReadRunSelectedEventArgs e)
         {
-            // FINISH goes to the note page only if a survey was set up; otherwise the tap is
-            // ignored.
-            if (e.Run == InclinometricTest.RUN.FINISH) 
+            // NONE ("save and exit") goes to the note page only if a survey was set up; otherwise
+            // the tap is ignored.
+            if (e.Run == InclinometricTest.RUN.NONE) 
             {
                 // Each page gets its own InclinometricTest built from the stored reference data
                 // instead of sharing one instance.

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Brain.Data;
-using Brain.Bluetooth;
 using System.Collections.ObjectModel;
 
 

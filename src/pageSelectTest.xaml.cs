@@ -3,9 +3,7 @@ using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Brain.Data;
-using Brain.Bluetooth;
 using System.Collections.ObjectModel;
-using Brain.Sharing;
 using Brain.Helpers;
 
 namespace Brain

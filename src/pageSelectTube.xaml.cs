@@ -1,5 +1,4 @@
 using Brain.Data;
-using Plugin.CurrentActivity;
 using Plugin.DeviceInfo;
 using Plugin.Media;
 using Plugin.Media.Abstractions;

@@ -1,4 +1,4 @@
-using static BrainDevice.Sensor;
+using static Brain.BrainDevice.Sensor;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using System;
@@ -481,13 +481,9 @@ namespace Brain
             setup(test, testReference);
         }
 
-        /// <summary>
-        /// The DepthUnit assignment happens before the null check, so a null test throws here.
-        /// </summary>
         private void setup(InclinometricTest test, InclinometricTest testReference)
         {
             this.test = test;
-            test.DepthUnit = InclinometricTest.DEPTHUNIT.FEET;
 
             if (test != null)
             {

@@ -33,6 +33,14 @@ namespace Brain.Helpers
     /// Stored codes are mapped explicitly below, not taken from enum order: ITALIAN is stored as 1
     /// and ENGLISH as 0.
     /// </summary>
+    /// <summary>
+    /// The app's software version, shown in the debug title.
+    /// </summary>
+    public static string SystemBrainSw
+    {
+        get { return typeof(Settings).Assembly.GetName().Version.ToString(); }
+    }
+
     public enum LANGUAGE
     {
         ITALIAN,
