@@ -31,6 +31,8 @@ namespace Brain.Host
   back                  the phone's back button
   wait SECONDS          let time pass (timers run)
   png NAME|N FILE       save a canvas (by name or canvas number) as PNG
+  press                 press the simulated Brain's button
+  volume                press the phone's volume-up key
   help, quit
 ";
 
@@ -218,6 +220,8 @@ namespace Brain.Host
                     else if (!App.MainPage.SendBackButtonPressed()) throw new HostError("this is the first page: back would close the app");
                     return null;
                 case "png": return Png(a.FirstOrDefault(), arg2);
+                case "press": zalnotec.BLE.SimulatedBrain.Current.Press(); return null;
+                case "volume": Brain.Dispatcher.OnButtonPressed(new Brain.Dispatcher.ButtonPressedEventArgs { Key = Brain.Dispatcher.ButtonPressedEventArgs.KEYCODE.KEY_VOLUMEUP }); return null;
                 default: throw new HostError("unknown command " + cmd + " (help lists them)");
             }
         }
