@@ -328,9 +328,8 @@ namespace Brain
                     // Lunghezza totale della sonda.
                     nfi = new CultureInfo("en-US").NumberFormat;
                     nfi.NumberDecimalSeparator = ".";
-                    // The header value is step length times the number of reads. Up and down reads
-                    // at the same depth are both counted, for example 0.5 m × 40 reads gives 20.
-                    sb.AppendLine((it.StepLength * it.Read.Count).ToString(nfi));
+                    // The header value is step length times the number of depths read.
+                    sb.AppendLine((it.StepLength * it.Read.Select(x => x.Depth).Distinct().Count()).ToString(nfi));
                     // Letture | Profondita
                     reads = it.Read.OrderByDescending(x => x.Depth).ThenBy(x => x.Run).ToList();
 
@@ -343,13 +342,11 @@ namespace Brain
                     double cumulative = Double.NaN;
                     double sum = 0;
 
-                    for (int i = 0; i < reads.Count; i++)
+                    for (int i = 0, n = 1; i < reads.Count; i++, n++)
                     {
                         try
                         {
-                            // Length is based on the read index, not the depth, so two reads at
-                            // the same depth produce two output lines with different lengths.
-                            length = (i + 1) * it.StepLength;
+                            length = n * it.StepLength;
 
                             double upRead = Double.NaN;
                             for (int j = i; j < reads.Count; j++)
@@ -428,6 +425,8 @@ namespace Brain
                         // and cumulative values were left from the previous iteration.
                         string line = length.ToString("0.00", nfi) + " " + cumulative.ToString("0.00", nfi);
                         sb.AppendLine(line);
+                        // One line per depth: the other run's read at this depth is already in the mean.
+                        while (i + 1 < reads.Count && reads[i + 1].Depth.Equals(reads[i].Depth)) i++;
                     }
                     break;
 
