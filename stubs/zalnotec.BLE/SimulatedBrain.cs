@@ -152,14 +152,15 @@ namespace zalnotec.BLE {
                 if (!streaming || sink == null) return;
                 tick++;
                 bool ring = InRing ?? tick % 15 < 10;
+                // A and B settle within the spiral threshold too (0.003 on a full scale of 10)
                 double m = Moving ? 100 : 1;
                 List<byte> payload = new List<byte> { 0, transfer, 0, 0 };
                 int mask = 0;
                 foreach (var c in probe) {
                     mask |= 1 << c.slot;
                     double v = c.slot switch {
-                        0 => 1234.56 + J(0.2 * m),
-                        1 => -987.65 + J(0.2 * m),
+                        0 => 1234.56 + J(Moving ? 20 : 0.001),
+                        1 => -987.65 + J(Moving ? 20 : 0.001),
                         2 => ring ? 12.3456 + J(0.003 * m) : J(5),
                         3 => (ring ? 5000 : 200) + J(1),
                         4 => (ring ? 5010 : 210) + J(1),

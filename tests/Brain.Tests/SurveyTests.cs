@@ -186,7 +186,7 @@ namespace Brain.Tests
             InclinometricTest it = new InclinometricTest(DataBase.Get().getTests("S1", "TSP").Single(x => x.Number == 1).Data);
             Assert.Equal(new[] { -1.0, -2, -3, -3, -2, -1 }, it.Read.Select(x => x.Depth));
             Assert.Equal(new[] { RUN.SPIRALOMETRIC_DOWN, RUN.SPIRALOMETRIC_UP }, it.Read.Select(x => x.Run).Distinct());
-            Assert.All(it.Read, x => Assert.Equal(4, x.Values.Length));
+            Assert.All(it.Read, x => { Assert.Equal(4, x.Values.Length); Assert.Equal(READ.STATUS.STABLE, x.Status); });
             Assert.Empty(phone.Exceptions);
         }
 
