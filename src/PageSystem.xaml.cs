@@ -270,7 +270,7 @@ namespace Brain
             }
         }
 
-        private async void bTalraNo_Clicked(object sender, EventArgs e)
+        private void bTalraNo_Clicked(object sender, EventArgs e)
         {
         }
 
