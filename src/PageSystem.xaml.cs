@@ -13,6 +13,7 @@ namespace Brain
         /// </summary>
         public static bool running = false;
         public BrainDevice device;
+        private int passes = 0;
 
         private StackLayout slBrain, slProbe;
         private Label lBrainSerial, lBrainTemperature, lBrainHumidity, lBrainFirmwareVersion, lBrainBatteryType, lBrainBatteryValue, lBrainProbeSupply, lBrainBlueTooth;
@@ -40,7 +41,8 @@ namespace Brain
             base.OnAppearing();
             // Avvia le routine sempre a 1 secondo
             running = true;
-            Task.Run(() => UpdateGageResults());
+            int pass = ++passes;
+            Task.Run(() => UpdateGageResults(pass));
         }
 
         protected override void OnDisappearing()
@@ -186,10 +188,11 @@ namespace Brain
         /// Polls the station, then the probe, then phone and app details, about once per second;
         /// each pass waits for both requests before the one-second delay starts.
         /// </summary>
-        private async void UpdateGageResults()
+        private async void UpdateGageResults(int pass)
         {
-            // The loop ends when running is cleared (the page is left or a caller clears it).
-            while (running)
+            // The loop ends when running is cleared (the page is left or a caller clears it) or
+            // when the page appears again and starts a newer one.
+            while (running && pass == passes)
             {
                 // Informazioni dalla stazione
                 if (device != null)
