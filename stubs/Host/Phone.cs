@@ -239,7 +239,7 @@ namespace Brain.Host
             else
             {
                 var sh = (ActionSheetArguments)d;
-                string choice = sh.Buttons.Append(sh.Destruction).Append(sh.Cancel).FirstOrDefault(b => b != null && Same(b, text)) ?? throw new HostError("the choices are " + Choices(d));
+                string choice = Answers(d).FirstOrDefault(b => Same(b, text)) ?? throw new HostError("the choices are " + Choices(d));
                 Dialogs.Remove(d);
                 sh.SetResult(choice);
             }

@@ -111,9 +111,12 @@ namespace Brain.Host
 
         ListRow Row(string n) => int.TryParse(n, out int i) ? Rows().ElementAtOrDefault(i) ?? throw new HostError("no row " + n) : throw new HostError("a row number is missing");
 
-        static string Choices(object dialog) => dialog is AlertArguments a
-            ? string.Join(" | ", new[] { a.Accept, a.Cancel }.Where(s => s != null))
-            : string.Join(" | ", ((ActionSheetArguments)dialog).Buttons.Append(((ActionSheetArguments)dialog).Destruction).Append(((ActionSheetArguments)dialog).Cancel).Where(s => s != null));
+        /// <summary>The answers a dialog offers, in order.</summary>
+        static IEnumerable<string> Answers(object dialog) => (dialog is AlertArguments a
+            ? new[] { a.Accept, a.Cancel }
+            : ((ActionSheetArguments)dialog).Buttons.Append(((ActionSheetArguments)dialog).Destruction).Append(((ActionSheetArguments)dialog).Cancel)).Where(s => s != null);
+
+        static string Choices(object dialog) => string.Join(" | ", Answers(dialog));
 
         /// <summary>The screen as text: new exceptions, the top page, and any alert or action sheet waiting.</summary>
         public string Screen()
