@@ -710,14 +710,14 @@ namespace Brain {
                             }
                         }
                     }
+                    regs[6] = newRegs[6];
                 }
                 catch (Exception) {
                     return false;
                 }
             }
 
-            // This stores the value read, not the one just written, so after a rewrite Timeout
-            // shows the old value until the next Setup.
+            // The timeout the Brain holds: the value written when the rewrite succeeded.
             timeout = regs[6];
             switch (regs[7]) {
                 case 1: BatteryType = BATTERY_TYPE.ALKALINE; break;

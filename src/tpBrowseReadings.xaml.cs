@@ -432,9 +432,7 @@ namespace Brain
                             item.B[1] = read.Values[1];
                             break;
                         case InclinometricTest.RUN.C2:
-                            // C2 takes Values[1], unlike the other runs, which take Values[0];
-                            // ReadTestDataInclin fills C2 with the data file's columns 2 and 4.
-                            item.A[2] = read.Values[1];
+                            item.A[2] = read.Values[0];
                             break;
                         case InclinometricTest.RUN.A3B3:
                             item.A[2] = read.Values[0];

@@ -84,6 +84,15 @@ namespace Brain.Tests
             Assert.False(Shows(1, SKColors.Red));
             Run("back", "row 0");
             Assert.True(Shows(1, SKColors.Red));
+
+            // A horizontal survey: C2 shows the reading's first value, as C1 does.
+            var h = Survey(1, RUN.C1, RUN.C2);
+            h.Type = InclinometricTest.TYPE.HORIZONTAL;
+            Store("TH", h);
+            Run("back", "back", "back", "row 0", "row 1", "row 0");
+            string c2 = Run("tap C2");
+            Assert.Contains("label: +1200.00\n", c2);
+            Assert.Contains("label: +2400.00\n", c2);
             Assert.Empty(phone.Exceptions);
         }
 

@@ -44,15 +44,21 @@ namespace Brain.Tests
             Assert.Contains("lBrainBlueTooth: C0:FF:EE:20:00:37", screen);
             Assert.Contains("lProbeUnit: 20kSinα", screen);
             Until("lProbeTemperature: 18.");         // refreshed from the readings while shown
+            BrainDevice dev = ((PageSystem)phone.Page).device;
 
             Assert.Contains("edtSerial = 37", Run("tap ➔"));
             Run("set edtSerial 123", "set edtTimeout 7", "tap WRITE");
             Until("== PageSystem");                   // BrainWrite closed, the Brain still connected
-            Assert.Contains("== Start", Run("back"));
+            Assert.Contains("== Start", Run("back", "wait 0.5"));
             Assert.False(PageSystem.running);
+            Assert.False(dev.WriteModbus(new byte[] { 1, 0x80, 0xFF, 0x70, 0, 0, 0, 14 }).Result);   // disconnected
 
+            // Setup wrote the Timeout setting (10 minutes) back to the Brain.
             Connect("BRAIN-20200123", "20200123");
-            Assert.Contains("== Start", Run("back"));
+            string read = Run("tap ➔");
+            Assert.Contains("edtSerial = 123", read);
+            Assert.Contains("edtTimeout = 10\n", read);
+            Assert.Contains("== Start", Run("back", "back"));
             Assert.Empty(phone.Exceptions);
         }
 
