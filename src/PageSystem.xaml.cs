@@ -185,8 +185,8 @@ namespace Brain
         }
 
         /// <summary>
-        /// Polls the station, then the probe, then phone and app details, about once per second;
-        /// each pass waits for both requests before the one-second delay starts.
+        /// Shows the values the station and the probe already hold, then phone and app details,
+        /// about once per second; each pass posts the label changes and then waits one second.
         /// </summary>
         private async void UpdateGageResults(int pass)
         {
@@ -273,8 +273,10 @@ namespace Brain
             }
         }
 
-        private void bTalraNo_Clicked(object sender, EventArgs e)
+        private async void bTalraNo_Clicked(object sender, EventArgs e)
         {
+            if (device != null)
+                await Navigation.PushAsync(new BrainWrite(device));
         }
 
         /// <summary>

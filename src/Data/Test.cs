@@ -39,10 +39,8 @@ namespace Brain.Data
         [PrimaryKey, AutoIncrement]
         public int Id { get { return id; } set { id = value; } }
 
-        [Indexed]
         public string Site { get { return site; } set { site = value; } }
 
-        [Indexed]
         public string Tube { get { return tube; } set { tube = value; } }
 
         public int Number { get { return number; } set { number = value; } }

@@ -30,10 +30,6 @@ namespace Brain.Helpers
     }
     
     /// <summary>
-    /// Stored codes are mapped explicitly below, not taken from enum order: ITALIAN is stored as 1
-    /// and ENGLISH as 0.
-    /// </summary>
-    /// <summary>
     /// The app's software version, shown in the debug title.
     /// </summary>
     public static string SystemBrainSw
@@ -41,6 +37,10 @@ namespace Brain.Helpers
         get { return typeof(Settings).Assembly.GetName().Version.ToString(); }
     }
 
+    /// <summary>
+    /// Stored codes are mapped explicitly below, not taken from enum order: ITALIAN is stored as 1
+    /// and ENGLISH as 0.
+    /// </summary>
     public enum LANGUAGE
     {
         ITALIAN,

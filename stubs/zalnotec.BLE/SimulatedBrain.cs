@@ -32,8 +32,6 @@ namespace zalnotec.BLE {
         public string Name { get { return "BRAIN-" + (2018 + (cfg[5] >> 12)) + (cfg[5] & 0xFFF).ToString("0000"); } }
         // null: the T-REX probe is pulled through a ring every 6 s (4 s in, 2 s out); true/false: held in/out
         public bool? InRing { get; set; }
-        // values jitter far beyond the stability thresholds
-        public bool Moving { get; set; }
 
         SimulatedBrain() {
             Put(0x03, 0x0000, 0x0302, 0x0101);                       // probe fw 3.2, 2DIGL5010TNS rev A
@@ -153,15 +151,14 @@ namespace zalnotec.BLE {
                 tick++;
                 bool ring = InRing ?? tick % 15 < 10;
                 // A and B settle within the spiral threshold too (0.003 on a full scale of 10)
-                double m = Moving ? 100 : 1;
                 List<byte> payload = new List<byte> { 0, transfer, 0, 0 };
                 int mask = 0;
                 foreach (var c in probe) {
                     mask |= 1 << c.slot;
                     double v = c.slot switch {
-                        0 => 1234.56 + J(Moving ? 20 : 0.001),
-                        1 => -987.65 + J(Moving ? 20 : 0.001),
-                        2 => ring ? 12.3456 + J(0.003 * m) : J(5),
+                        0 => 1234.56 + J(0.001),
+                        1 => -987.65 + J(0.001),
+                        2 => ring ? 12.3456 + J(0.003) : J(5),
                         3 => (ring ? 5000 : 200) + J(1),
                         4 => (ring ? 5010 : 210) + J(1),
                         12 => 18.5 + J(0.05),

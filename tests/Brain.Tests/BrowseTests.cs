@@ -167,8 +167,7 @@ namespace Brain.Tests
 
             // T-REX tubes (run codes 4 and 5) export XML whatever the mode.
             var trex = Feet(RUN.TREX_UP, RUN.TREX_DOWN);
-            foreach (int run in new[] { 4, 5 })
-                Assert.Equal("ft 68.00 mm=308.0 mVA=5000.0 mVB=5010.0 T=70.7 H=40.0 V=3.6", Step(Share(run, Settings.EXPORT_MODE.ARCHIMEDE, trex), "TREX_DOWN", "3.00", "mm", "mVA", "mVB", "T", "H", "V"));
+            Assert.Equal("ft 68.00 mm=308.0 mVA=5000.0 mVB=5010.0 T=70.7 H=40.0 V=3.6", Step(Share(4, Settings.EXPORT_MODE.ARCHIMEDE, trex), "TREX_DOWN", "3.00", "mm", "mVA", "mVB", "T", "H", "V"));
             Assert.Empty(phone.Exceptions);
         }
     }

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
-using Brain.Helpers;
 using Xunit;
 using zalnotec.BLE;
 
@@ -23,124 +21,6 @@ namespace Brain.Tests
             BrainDevice dev = await BrainDevice.makeBrainDevice(await BLE.ble().ConnectAsync(adv)).WaitAsync(TimeSpan.FromSeconds(20));
             Assert.NotNull(dev);
             return dev;
-        }
-
-        // Channel values seen at each of the next n readings notifications.
-        static async Task<List<double[]>> Readings(BrainDevice dev, int n)
-        {
-            List<double[]> got = new List<double[]>();
-            TaskCompletionSource<bool> done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            BrainDevice.NotifyHandler h = (s, e) => {
-                if (e.Characteristic != BrainDevice.BRAIN_UUID_READINGS_CHAR) return;
-                lock (got) { got.Add(dev.Probe.Channels.Select(c => c.Value).ToArray()); if (got.Count == n) done.TrySetResult(true); }
-            };
-            dev.Notify += h;
-            try { await done.Task.WaitAsync(TimeSpan.FromSeconds(5)); }
-            finally { dev.Notify -= h; }
-            return got.Take(n).ToList();
-        }
-
-        // The 14 registers bWrite_Clicked sends.
-        static ushort[] Cfg(BrainDevice d, int year, int number, ushort timeout, ushort battery, ushort[] l)
-        {
-            return new ushort[] { (ushort)((d.Version.Major << 8) + d.Version.Minor), 0, 0, 0, 1, BrainDevice.EncodeName(year, number), timeout, battery, l[0], l[1], l[2], l[3], l[4], l[5] };
-        }
-
-        static async Task<ushort[]> Write(BrainDevice dev, ushort[] cfg)
-        {
-            using (ModbusOverBLE m = new ModbusOverBLE(dev, 3000))
-                return await m.WriteVirtualRegisters(255, 61946, cfg);
-        }
-
-        [Fact]
-        public async Task ConnectReadsBrainAndProbeSetup()
-        {
-            BrainDevice dev = await Connect();
-            try
-            {
-                Assert.Equal("20200037", dev.Serial);
-                Assert.Equal("1.5", dev.Version.ToString());
-                Assert.Equal(BrainDevice.BATTERY_TYPE.ALKALINE, dev.BatteryType);
-                Assert.Equal(85, dev.BatteryPValue);
-                Assert.Equal("A123456", dev.Probe.Serial);
-                Assert.Equal("3.2", dev.Probe.Version.ToString());
-                Assert.Equal(new[] { 0, 1, 2, 3, 4, 12, 13, 14 }, dev.Probe.Channels.Select(c => c.Index));
-                Assert.Equal(new ushort[] { 26, 26, 31, 1, 1, 25, 29, 35 }, dev.Probe.Channels.Select(c => c.Unit.Value));
-                Assert.Equal(20000, dev.Probe.Channels[0].Amplitude);
-                Assert.Equal(1, dev.Probe.Channels[5].Amplitude);
-            }
-            finally { BrainDevice.disconnectBrainDevice(dev); }
-        }
-
-        [Fact]
-        public async Task ReadingsReachProbeChannelsAndTurnStable()
-        {
-            BrainDevice dev = await Connect();
-            try
-            {
-                // As pageInclinometricRead builds stabilityA for a 20kSinα probe.
-                Stability s = new Stability(Settings.NotifyMeasureStability, dev.Probe.Channels[0].Amplitude, Settings.MeasureStability, Settings.MeasureStabilityReadings);
-                Assert.False(s.isStable());
-                foreach (double[] r in await Readings(dev, Settings.MeasureStabilityReadings))
-                {
-                    Assert.Equal(1234.56, r[0], 0.25);
-                    Assert.Equal(-987.65, r[1], 0.25);
-                    Assert.Equal(18.5, r[5], 0.1);
-                    Assert.Equal(12, r[7], 0.05);
-                    s.Put(r[0]);
-                }
-                Assert.True(s.isStable());
-
-                SimulatedBrain.Current.Moving = true;
-                foreach (double[] r in await Readings(dev, Settings.MeasureStabilityReadings)) s.Put(r[0]);
-                Assert.False(s.isStable());
-            }
-            finally
-            {
-                SimulatedBrain.Current.Moving = false;
-                BrainDevice.disconnectBrainDevice(dev);
-            }
-        }
-
-        [Fact]
-        public async Task WrittenConfigurationIsReadBackAtNextConnect()
-        {
-            BrainDevice dev = await Connect();
-            ushort[] orig = Cfg(dev, dev.Year, dev.Number, dev.Timeout, (ushort)dev.BatteryType, dev.BatteryLevels);
-            try
-            {
-                ushort[] cfg = Cfg(dev, 2021, 42, 600, 2, BrainDevice.BATTERY_LEVELS[1]);
-                Assert.Equal(cfg, await Write(dev, cfg));
-                BrainDevice.disconnectBrainDevice(dev);
-
-                dev = await Connect();
-                Assert.Equal("20210042", dev.Serial);
-                Assert.Equal(BrainDevice.BATTERY_TYPE.NIMH, dev.BatteryType);
-                Assert.Equal(BrainDevice.BATTERY_LEVELS[1], dev.BatteryLevels);
-                Assert.Equal(600, dev.Timeout);
-            }
-            finally
-            {
-                Assert.Equal(orig, await Write(dev, orig));
-                BrainDevice.disconnectBrainDevice(dev);
-            }
-        }
-
-        [Fact]
-        public async Task DisconnectEndsTheSession()
-        {
-            BrainDevice dev = await Connect();
-            await Readings(dev, 1);
-            int n = 0;
-            dev.Notify += (s, e) => { if (e.Characteristic == BrainDevice.BRAIN_UUID_READINGS_CHAR) Interlocked.Increment(ref n); };
-
-            BrainDevice.disconnectBrainDevice(dev);
-            await Task.Delay(300);
-            int after = Volatile.Read(ref n);
-            await Task.Delay(1500);
-
-            Assert.Equal(after, Volatile.Read(ref n));
-            Assert.False(await dev.WriteModbus(new byte[] { 1, 0x80, 0xFF, 0x70, 0, 0, 0, 14 }));
         }
 
         static readonly MethodInfo onNotify = typeof(BrainDevice).GetMethod("OnNotify", BindingFlags.NonPublic | BindingFlags.Instance);

@@ -42,6 +42,7 @@ namespace Brain.Tests
             string screen = Connect("BRAIN-20200037", "20200037");
             Assert.Contains("lProbeSerial: A123456", screen);
             Assert.Contains("lBrainBlueTooth: C0:FF:EE:20:00:37", screen);
+            Assert.Contains("lBrainBatteryType: ALKALINE", screen);
             Assert.Contains("lProbeUnit: 20kSinα", screen);
             Until("lProbeTemperature: 18.");         // refreshed from the readings while shown
             BrainDevice dev = ((PageSystem)phone.Page).device;
