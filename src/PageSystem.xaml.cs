@@ -32,7 +32,7 @@ namespace Brain
             Brain.Visual.Utilities.fixTitleBar(this);
             if (system && device != null)
             {
-                ((MenuItem)ToolbarItems[0]).Clicked += async (s, e) => await Navigation.PushAsync(new BrainWrite(device));
+                ((MenuItem)ToolbarItems[0]).Clicked += bTalraNo_Clicked;
             }
         }
 
