@@ -347,8 +347,8 @@ namespace Brain {
 
         /// <summary>
         /// Collects one BLE notification chunk. Byte 0 is the transfer id and byte 1 the chunk
-        /// index. A new id discards any half-collected transfer. A repeated index throws from
-        /// SortedDictionary.Add, and the exception is not caught here.
+        /// index. A new id discards any half-collected transfer. A repeated index replaces the
+        /// earlier chunk.
         /// </summary>
         private bool FillStrip(byte[] data) {
             if (data == null || data.Length < 2) {
@@ -361,7 +361,7 @@ namespace Brain {
                 receivedStrips = new SortedDictionary<byte, byte[]>();
                 id = data[0];
             }
-            receivedStrips.Add(data[1], data);
+            receivedStrips[data[1]] = data;
 
             return true;
         }
@@ -557,7 +557,7 @@ namespace Brain {
         /// <summary>
         /// Subscriptions are dropped first, then a last Modbus write is sent, then the device
         /// disconnects. The Modbus response subscription is kept until after the write. Errors
-        /// while unsubscribing are swallowed so the disconnect still happens.
+        /// while unsubscribing or writing are swallowed so the disconnect still happens.
         /// </summary>
         public static async void disconnectBrainDevice(BrainDevice sm3) {
             try {
@@ -582,6 +582,9 @@ namespace Brain {
             ModbusOverBLE MBOBLE = new ModbusOverBLE(sm3, 3000);
             try {
                 await MBOBLE.WriteVirtualRegistersNoResponse(0xFF, 0xF1FB, val);
+            }
+            catch (Exception) {
+
             }
             finally {
                 MBOBLE.Dispose();               
@@ -630,10 +633,11 @@ namespace Brain {
                 return null;
             }
 
-            // Reading chBatteryP needs no null check here only if r is true. r is still true when
-            // chBatteryP is absent, though, so this read depends on the unit exposing it.
-            byte[] buf = await device.ReadCharacteristic(sm3.chBatteryP);
-            sm3.BatteryPValue = buf[0];
+            // chBatteryP is optional like the other subscriptions, so it is read only when present.
+            if (sm3.chBatteryP != null) {
+                byte[] buf = await device.ReadCharacteristic(sm3.chBatteryP);
+                sm3.BatteryPValue = buf[0];
+            }
 
             bool rV = await sm3.Setup();
             if (!rV) {
@@ -661,11 +665,11 @@ namespace Brain {
         /// <summary>
         /// Reads the unit's configuration block over Modbus. If the stored timeout differs from the
         /// setting, it rewrites the block and then loads the probe's identity, serial, calibration
-        /// and channels. It returns false only when the reads that are needed fail or the rewrite
-        /// is not echoed back.
+        /// and channels. It returns false when the reads that are needed fail, the rewrite is not
+        /// echoed back or loading the probe throws.
         /// </summary>
         private async Task<bool> Setup() {
-            ModbusOverBLE MBOBLE = new ModbusOverBLE(this, 3000);
+            using ModbusOverBLE MBOBLE = new ModbusOverBLE(this, 3000);
             ushort[] regs = null;
             Hardware = new HardwareID();
 
@@ -735,8 +739,8 @@ namespace Brain {
                 regs = await MBOBLE.ReadHoldingRegisters(0xFF, 0x0000, 2);
 
                 if ((regs != null) && (regs.Length == 2)) {
-                    // Add throws if a key already exists. That exception is caught below and skips
-                    // the rest of probe loading.
+                    // Add throws if a key already exists. That exception is caught below and fails
+                    // the setup.
                     Probe.holdingRegisters.Add(0x0000, regs[0]);
                     Probe.holdingRegisters.Add(0x0001, regs[1]);
 
@@ -809,7 +813,7 @@ namespace Brain {
                 }
             }
             catch (Exception) {
-
+                return false;
             }
 
             return true;
@@ -1226,10 +1230,9 @@ namespace Brain {
                                 }
                             }
                         }
-                        if (data.Length > (offset + 3)) {
-                            // Here the amplitude starts at offset + 1, which overlaps the high
-                            // byte of the 2-byte unit read just above.
-                            amplitude = BitConverter.ToSingle(data, offset + 1);
+                        if (data.Length > (offset + 5)) {
+                            // The 4-byte amplitude follows the 2-byte unit.
+                            amplitude = BitConverter.ToSingle(data, offset + 2);
                         }
                     }
                 }

@@ -53,8 +53,8 @@ namespace Brain
             if ((pNumber < 0) || (pNumber > 4095)) return;
             ushort pBatteryType = (byte)pBattery.SelectedIndex;
             if (!ushort.TryParse(edtTimeout.Text, out ushort pTimeout)) return;
-            // ushort arithmetic wraps: 1092 minutes gives 65520 seconds, while 1093 minutes wraps
-            // to 20.
+            // The seconds must fit in the register: 1092 minutes (65520 s) is the most.
+            if (pTimeout > ushort.MaxValue / 60) return;
             pTimeout *= 60; //Minuten -> Sekunden
             if (!ushort.TryParse(edtBatteryLevel1.Text, out ushort pLevel1)) return;
             if (!ushort.TryParse(edtBatteryLevel2.Text, out ushort pLevel2)) return;
@@ -91,16 +91,13 @@ namespace Brain
             {
                 //WRITING DATA
                 ushort[] rData = await MBOBLE.WriteVirtualRegisters(255, 61946, cfg);
-                if (rData != null)
+                // No reply, or a reply echoing different values, keeps the page open.
+                if (rData == null) return;
+                if (rData.Length == cfg.Length)
                 {
-                    // A reply echoing different values keeps the page open; a null or shorter
-                    // reply still pops the page.
-                    if (rData.Length == cfg.Length)
+                    for (int i = 0; i < rData.Length; i++)
                     {
-                        for (int i = 0; i < rData.Length; i++)
-                        {
-                            if (rData[i] != cfg[i]) return;
-                        }
+                        if (rData[i] != cfg[i]) return;
                     }
                 }
             } finally { if (MBOBLE != null) MBOBLE.Dispose();  }

@@ -95,12 +95,13 @@ namespace Brain
             if ((data == null) || (data.Length == 0))
                 return false;
 
-            // Drops any reply strips from the previous exchange before the new id is issued.
-            receivedStrips = null;
-
             // A byte, so it wraps from 255 to 0. Notifications carrying an older id are ignored by
             // Device_Notify.
             id++; // create new sequence
+
+            // Drops any reply strips from the previous exchange once the new id is issued, so a
+            // late strip of that exchange cannot land in the fresh buffer.
+            receivedStrips = null;
 
             List<List<byte>> strips = new List<List<byte>>();
 

@@ -70,6 +70,8 @@ namespace Brain.Tests
             Run("tap ➔");
             foreach (string serial in new[] { "12a", "4096" })
                 Assert.Contains("== BrainWrite", Run("set edtSerial " + serial, "tap WRITE", "wait 0.5"));
+            BrainDevice.disconnectBrainDevice(((BrainWrite)phone.Page).device);   // no reply to the write
+            Assert.Contains("== BrainWrite", Run("wait 0.5", "set edtSerial 12", "tap WRITE", "wait 0.5"));
             Run("back", "back");
             Connect("BRAIN-20200037", "20200037");
             Assert.Empty(phone.Exceptions);
