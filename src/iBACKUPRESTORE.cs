@@ -464,7 +464,8 @@ namespace Brain
                 while (true)
                 {
                     bytes = new byte[2];
-                    streamRead.Read(bytes, 0, bytes.Length);
+                    // A file that ends inside a record has no end marker: the record is not read.
+                    if (streamRead.Read(bytes, 0, bytes.Length) < bytes.Length) return null;
                     V2TYPE T = (V2TYPE)BitConverter.ToUInt16(bytes, 0);
                     if (T == V2TYPE.TYPE_LAST)
                         return O;
@@ -511,7 +512,12 @@ namespace Brain
                     }
 
                     O = GetObjectV2();
-                    if (O == null) return true;
+                    // A record that cannot be read ends the restore as failed.
+                    if (O == null)
+                    {
+                        DataBase.Close();
+                        return false;
+                    }
 
                     if (O is Version)
                     {

@@ -390,12 +390,16 @@ namespace Brain
                             }
 
                             down = downRead;
-                            // When there is no down read at this depth, the up value stands in, so
-                            // the mean is just the up value. If there is no up read either, the
+                            // When one run has no read at this depth, the other run's value stands
+                            // in, so the mean is just that value. If there is no read at all, the
                             // mean becomes NaN.
                             if (Double.IsNaN(down))
                             {
                                 down = up;
+                            }
+                            if (Double.IsNaN(up))
+                            {
+                                up = down;
                             }
 
                             mean = (up + down) / 2.0;

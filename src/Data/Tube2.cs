@@ -365,7 +365,8 @@ namespace Brain.Data
         }
 
         /// <summary>
-        /// Matching tests, found by site and name, are deleted before the row itself.
+        /// Matching tests, found by site and name, are deleted before the row itself; the lists
+        /// are then reloaded.
         /// </summary>
         public void Delete()
         {
@@ -377,6 +378,8 @@ namespace Brain.Data
             }
 
             DataBase.GetConnection().Delete(this);
+
+            DataBase.Get().Reaload();
         }
 
         /// <summary>

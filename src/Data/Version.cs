@@ -54,7 +54,7 @@ namespace Brain.Data
             set
             {
                 current = value;
-                OnPropertyChanged("current");
+                OnPropertyChanged("Current");
             }
         }
 

@@ -49,6 +49,12 @@ namespace Brain.Tests
             Assert.Contains("RESTORE COMPLETED", Restore(file));
             Run("answer OK");
             Assert.Equal(before, Held());
+
+            // A backup cut inside its last record fails.
+            string cut = Path.Combine(folder, "cut.bkp");
+            File.WriteAllBytes(cut, File.ReadAllBytes(file)[..^5]);
+            Run("back");
+            Assert.Contains("RESTORE FAILED", Restore(cut));
             Assert.Empty(phone.Exceptions);
         }
 

@@ -164,6 +164,8 @@ namespace Brain.Tests
             var spiral = Feet(RUN.SPIRALOMETRIC_DOWN, RUN.SPIRALOMETRIC_UP);
             Assert.Equal("ft 68.00 A=26.00 T=70.7 H=40.0 V=3.6", Step(Share(3, Settings.EXPORT_MODE.XML, spiral), "SPIRALOMETRIC_UP", "2.00", "A", "T", "H", "V"));
             Assert.Equal("\r\n3\r\n1.00 0.00\r\n2.00 10.00\r\n3.00 30.00\r\n", Share(3, Settings.EXPORT_MODE.ARCHIMEDE, spiral));
+            spiral.Read.RemoveAll(x => x.Run == RUN.SPIRALOMETRIC_UP && x.Depth == -2);   // only the down read at 2
+            Assert.Equal("\r\n3\r\n1.00 0.00\r\n2.00 9.50\r\n3.00 29.50\r\n", Share(3, Settings.EXPORT_MODE.ARCHIMEDE, spiral));
 
             // T-REX tubes (run codes 4 and 5) export XML whatever the mode.
             var trex = Feet(RUN.TREX_UP, RUN.TREX_DOWN);

@@ -31,6 +31,8 @@ namespace Brain.Tests
                 Row(new Tube2("Beta", "T1", "") { Type = 1, Unit = 1, Length = 5, StepLength = 0.5 }),
                 Row(new Tube2("Beta", "T2", "deep") { Run = 5, Length = 20, Latitude = 45.5, Longitude = 11.25 }) },
                 DataBase.Get().getTubes2(DataBase.Get().Sites[1]).Select(Row));
+            Assert.DoesNotContain("row 1", Run("action 1 Edit", "tap DELETE", "answer YES"));
+            Assert.Equal(new[] { "BetaT1" }, DataBase.Get().Tubes2.Select(t => t.Id));
 
             new Test("Beta", "T1", Survey(0, "")).Create();
             BackTo("Configuration");
