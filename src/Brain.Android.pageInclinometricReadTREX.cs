@@ -223,13 +223,20 @@ namespace Brain
         }
 
         /// <summary>
-        /// One-second UI timer. Returning true keeps it scheduled for good, so after the wait ends
-        /// it keeps running only to watch for probe loss.
+        /// One-second UI timer. After the wait ends it keeps running only to watch for probe loss,
+        /// until the page is left; OnAppearing starts it again.
         /// </summary>
         private void Timer()
         {
+            timerOn = true;
             Device.StartTimer(TimeSpan.FromSeconds(1), () =>
             {
+                if (!running)
+                {
+                    timerOn = false;
+                    return false;
+                }
+
                 // Reentrancy guard. A tick that finds the previous one still running is skipped.
                 if (servingTimer)
                     return true;
@@ -304,6 +311,10 @@ namespace Brain
                 test.Status.WaitAlertDisplayed = true;
                 Timer();
             }
+            else if (test != null && !timerOn)
+            {
+                Timer();
+            }
 
         }
 
@@ -360,7 +371,8 @@ namespace Brain
                     break;
             }
 
-            buttons_color.SetIsButtonEnabled(bBack, test.Status.Step > 0);
+            // A finished run takes no undo.
+            buttons_color.SetIsButtonEnabled(bBack, test.Status.Step > 0 && !test.Status.RunDone.Contains(test.Status.CurrentRun));
 
             lUnit.Text = Unit();
             lRef.Text = Reference();
@@ -677,6 +689,7 @@ namespace Brain
         DateTime Start;
         bool servingTimer;
         bool timerStopped;
+        bool timerOn;
 
         ushort dvRun;
         double dvDepth;

@@ -69,14 +69,10 @@ namespace Brain
             catch (Exception) { }
 
             // When the database is unavailable or getTests throws (the exception is swallowed),
-            // three default Test objects are shown so the list is never empty.
+            // the list is empty, so only "none" can be chosen.
             if (list == null)
             {
                 list = new ObservableCollection<Brain.Data.Test>();
-
-                list.Add(new Brain.Data.Test());
-                list.Add(new Brain.Data.Test());
-                list.Add(new Brain.Data.Test());
             }
 
             // Populate the list with tests.
@@ -85,8 +81,8 @@ namespace Brain
         }
 
         /// <summary>
-        /// With site and tube left null, setup throws on site.Name inside the try, so the fallback
-        /// list is shown.
+        /// With site and tube left null, setup throws on site.Name inside the try, so the list is
+        /// empty.
         /// </summary>
         public pageSelectTestReference()
         {

@@ -99,6 +99,7 @@ namespace Brain {
 			mode = MODE.TOP;
 			unit = UNIT.METER;
 			minimum = 0; maximum = 10;
+			stepLength = 1;
 			runs = 2;
 			backgroundColor = SKColors.White;
 		}
@@ -108,8 +109,7 @@ namespace Brain {
 		}
 
 		/// <summary>
-		/// stepLength has no default; with the parameterless constructor it stays 0, which is not a
-		/// usable step length for Draw.
+		/// stepLength must be positive for Draw; the parameterless constructor gives 1.
 		/// </summary>
 		public DepthMeter(MODE mode, UNIT unit, double minimum, double maximum, double stepLength, ushort runs) {
 			Init();

@@ -239,10 +239,6 @@ namespace Brain {
 
             InclinometricReadTemplate.HideChecksum = test.Runs[0] == InclinometricTest.RUN.SPIRALOMETRIC_DOWN
                                                         || test.Runs[0] == InclinometricTest.RUN.SPIRALOMETRIC_UP;
-
-            // A press routed through the dispatcher acts like tapping Read, with the same enable
-            // checks.
-            Brain.Dispatcher.ButtonPressed += Dispatcher_ButtonPressed;
         }
 
         void Dispatcher_ButtonPressed(object sender, Brain.Dispatcher.ButtonPressedEventArgs e) {
@@ -257,8 +253,16 @@ namespace Brain {
         }
 
         bool servingTimer;
+        bool timerOn;
         void Timer() {
+            timerOn = true;
             Device.StartTimer(TimeSpan.FromSeconds(1), () => {
+                // A page that has been left ends its timer; OnAppearing starts it again.
+                if (!running) {
+                    timerOn = false;
+                    return false;
+                }
+
                 // StartTimer can fire again while a tick is still running. This flag makes the
                 // overlapping tick do nothing and keep the timer alive.
                 if (servingTimer) {
@@ -313,6 +317,7 @@ namespace Brain {
                                 bRead.Text = te.MyGetString("btnRead");
                                 buttons_color.SetIsButtonEnabled(bRead, false);
                                 buttons_color.SetIsButtonEnabled(bSave, false);
+                                timerOn = false;
                                 return false;
                             }
                         }
@@ -358,6 +363,7 @@ namespace Brain {
                         // Returning false stops the timer once the wait is over in manual mode.
                         // From then on the caption and colour are driven by UpdateRead on each
                         // notification.
+                        timerOn = false;
                         return false;
                     }
 
@@ -374,6 +380,9 @@ namespace Brain {
 
         protected override async void OnAppearing() {
             running = true;
+            // A press routed through the dispatcher acts like tapping Read, with the same enable
+            // checks, while the page is shown.
+            Brain.Dispatcher.ButtonPressed += Dispatcher_ButtonPressed;
 
             if (test != null) {
                 // The wait alert is shown once per test. The countdown and the Read button start
@@ -384,10 +393,17 @@ namespace Brain {
                     buttons_color.SetIsButtonEnabled(bRead, true);
                     Start = DateTime.Now;
                     Timer();
+                } else if (!timerOn) {
+                    Timer();
                 }
             }
 
             base.OnAppearing();
+        }
+
+        protected override void OnDisappearing() {
+            Brain.Dispatcher.ButtonPressed -= Dispatcher_ButtonPressed;
+            base.OnDisappearing();
         }
 
         void Device_Notify(object sender, BrainDevice.NotifyEventArgs e) {
@@ -1008,13 +1024,14 @@ namespace Brain {
                 running = false;
                 Navigation.PushAsync(testNote);
             } else {
-                // A new run restarts the ten-minute wait from step 0.
+                // A new run restarts the ten-minute wait from step 0, with the timer that counts it.
                 Start = DateTime.Now;
+                if (!timerOn) Timer();
                 buttons_color.SetIsButtonEnabled(bSave, false);
                 buttons_color.SetIsButtonEnabled(bRead, true);
                 test.Status.CurrentRun = e.Run;
                 test.Status.Step = 0;
-                if (e.Run == InclinometricTest.RUN.SPIRALOMETRIC_DOWN || e.Run == InclinometricTest.RUN.SPIRALOMETRIC_DOWN) {
+                if (e.Run == InclinometricTest.RUN.SPIRALOMETRIC_DOWN || e.Run == InclinometricTest.RUN.TREX_DOWN) {
                     test.Direction = InclinometricTest.DIRECTION.HEAD_TO_END;
                 }
                 // Upward runs read from the end towards the head, and the depth view mode follows

@@ -11,7 +11,7 @@ namespace Brain
 	{
         /// <summary>
         /// Set true whenever the page is built and cleared only when the note is confirmed, so
-        /// other code can tell the note step is still open.
+        /// other code can tell the note step is still open and a second confirm does nothing.
         /// </summary>
         public static bool running = false;
 		string		site;	
@@ -52,6 +52,7 @@ namespace Brain
         {
             // The survey is written to the database before the end page is pushed; the stored
             // record keeps only the reference survey's number, not its data.
+            if (!running) return;
             running = false;
             test.Note = eNote.Text;
             Data.Test t = new Data.Test(site, tube, test);

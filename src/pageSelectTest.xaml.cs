@@ -55,7 +55,7 @@ namespace Brain
 
         /// <summary>
         /// Requires site and tube to be non-null when the database exists; with the parameterless
-        /// constructor the null dereference is caught and three blank tests are shown instead.
+        /// constructor the null dereference is caught and the list is empty.
         /// </summary>
         private void setup()
         {
@@ -70,13 +70,10 @@ namespace Brain
             catch (System.Exception)
             {
             }
-            // Three default Test objects stand in whenever the query fails or returns null.
+            // The list is empty whenever the query fails or returns null.
             if (tests == null)
             {
                 tests = new ObservableCollection<Test>();
-                tests.Add(new Test());
-                tests.Add(new Test());
-                tests.Add(new Test());
             }
 
             lstTests.ItemsSource = tests;

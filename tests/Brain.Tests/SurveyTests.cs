@@ -96,8 +96,11 @@ namespace Brain.Tests
             Assert.Contains("edtTestNumber = 0", Options());
             Begin("A1B1");
             Until("bRead: READ");
+            Run("wait 1.2");                                        // the wait is over: its timer ends
             foreach (string depth in new[] { "-2", "-1", "-0" }) Assert.Equal(depth, Field(Run("tap bRead"), "lDeep"));
-            string s = Run("tap bSave", "tap A3B3", "tap bRead");  // the new run's wait, ended
+            Run("tap bSave", "tap A3B3");
+            Until("bRead: 09:5");                                   // the new run's wait counts down
+            string s = Run("tap bRead");                            // and is ended
             Assert.Equal("-3", Field(s, "lDeep"));
             foreach (string depth in new[] { "-2", "-1", "-0" }) s = Run("tap bRead");
             Assert.Contains("bSave: SAVE TEST", s);
@@ -159,7 +162,7 @@ namespace Brain.Tests
             string s = Run("tap bSave", "tap A3B3", "tap bRead");
             Assert.Contains("A1+A3", Run("tap bData"));
             Assert.Contains("== pageInclinometricTestNote", Run("back", "tap bBreak", "answer YES"));
-            Run("tap bNext");
+            Run("volume", "tap bNext");                             // the left page takes no reading
 
             InclinometricTest it = new InclinometricTest(DataBase.Get().getTests("S1", "T2D").Single().Data);
             Assert.Equal(new[] { -3.0, -2, -1 }, it.Read.Select(x => x.Depth));
@@ -200,7 +203,9 @@ namespace Brain.Tests
             RingReads(3);
             Assert.Contains("bRead (disabled)", Run("tap T-REX DOWN"));  // still in the ring just read
             RingReads(3);
-            Assert.Contains("== pageTestEnd", Run("tap bSave", "set eNote trex", "tap bNext"));
+            Assert.Contains("bBack (disabled)", phone.Screen());   // the finished run takes no undo
+            Assert.DoesNotContain("alert", Run("tap bSave", "set eNote trex", "wait 6"));   // no probe-lost alert from the left page
+            Assert.Contains("== pageTestEnd", Run("tap bNext"));
 
             InclinometricTest it = new InclinometricTest(DataBase.Get().getTests("S1", "TTX").Single().Data);
             Assert.Equal(new[] { -3.0, -2, -1, -1, -2, -3 }, it.Read.Select(x => x.Depth));
