@@ -48,9 +48,8 @@ namespace Brain
 
         private void Search(View view)
         {
-            // Exact type match, so subclasses such as CustomButton are not recorded and fall back
-            // to green when re-enabled.
-            if (view.GetType() == typeof(Button))
+            // Subclasses such as CustomButton are recorded too, so they get their own colors back.
+            if (view is Button)
             {
                 Button btnRoot = (Button)view;
                 // Add throws if the same button is reached twice in one walk.

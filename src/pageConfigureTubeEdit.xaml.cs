@@ -337,7 +337,8 @@ namespace Brain
                     pType_SelectedIndexChanged(null, null);
                     lRun.IsVisible = true;
                     pRun.IsVisible = true;
-                    if (tube != null)
+                    // A spiral or TRex Run (3 to 5) has no entry here and falls back to the first.
+                    if (tube != null && tube.Run < pRun.Items.Count)
                         pRun.SelectedIndex = tube.Run;
                     else
                         pRun.SelectedIndex = 0;

@@ -1307,10 +1307,9 @@ namespace Brain
 
             // Leaves room for four digits of label outside the circle.
             float R = Min(w, h) * 0.48f - skpRulers.MeasureText("8888");
-            float x0 = (float)(Min(w, h) / 2);
-            // Centres vertically on half the larger side, which matches the middle of the view
-            // only in portrait.
-            float y0 = (float)(Max(w, h) / 2);
+            // The centre of the view, in portrait and in landscape.
+            float x0 = (float)(w / 2);
+            float y0 = (float)(h / 2);
             float f = R / tickV;
             
             for (int i = 0; i < 360; i += 30)
@@ -1372,15 +1371,14 @@ namespace Brain
                 {
                     accx = pX + (x0Val * sa - x1Val * ca) * f;
                     accy = pY + (x0Val * ca + x1Val * sa) * f;
-                    // The first valid point only starts the path at the centre; pX and pY change
-                    // only after a line is drawn, so the first increment is dropped from the drawn
-                    // path.
+                    // The first valid point only starts the path; every point moves the pen, so
+                    // each increment is summed into the drawn path.
                     if (!first)
                     {
                         canvas.DrawLine(pX, pY, accx, accy, skp);
-                        pX = accx;
-                        pY = accy;
                     }
+                    pX = accx;
+                    pY = accy;
                     first = false;
                 }
             }

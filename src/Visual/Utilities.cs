@@ -34,7 +34,9 @@ namespace Brain.Visual
             {
                 var extension = new TranslateExtension();
                 ToolbarItem settings = new ToolbarItem() { Text = " ➔ " };
-                contentPage.ToolbarItems.Add(settings);
+                // One arrow, however often the page is fixed.
+                if (contentPage.ToolbarItems.Count == 0)
+                    contentPage.ToolbarItems.Add(settings);
             }
             else
             {
@@ -45,7 +47,7 @@ namespace Brain.Visual
                 }
             }
 
-            np.Title = title;
+            contentPage.Title = title;
         }
     }
 }

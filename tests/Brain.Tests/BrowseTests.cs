@@ -82,6 +82,10 @@ namespace Brain.Tests
             Assert.True(Shows(0, SKColors.Fuchsia));
             Assert.True(Shows(1, SKColors.Fuchsia));
             Assert.False(Shows(1, SKColors.Red));
+            string polar = Path.Combine(folder, "polar.png");
+            Run($"png 0 {polar}");
+            using (var b = SKBitmap.Decode(polar))   // the path starts one increment out: the centre shows the 90° head line
+                Assert.Equal(SKColors.Blue, b.GetPixel(b.Width / 2, b.Height / 2));
             Run("back", "row 0");
             Assert.True(Shows(1, SKColors.Red));
 
