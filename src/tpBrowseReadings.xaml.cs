@@ -621,11 +621,6 @@ namespace Brain
             return x < y ? x : y;
         }
 
-        private static int Max(int x, int y)
-        {
-            return x > y ? x : y;
-        }
-
         /// <summary>
         /// For a non-zero direction in degrees, the text follows a 1000-pixel path from (x, y); 270
         /// draws it upward. The paint style is put back afterwards.
