@@ -55,12 +55,18 @@ namespace Brain.Tests
 
         string Export(string ext) => Path.Combine(DataBase.Folder, "exports", "S1_T1_1." + ext);
 
-        /// <summary>Saves canvas N of the page and tells whether any pixel has the colour.</summary>
-        bool Shows(int canvas, SKColor colour)
+        /// <summary>Saves canvas N of the page and reads it back.</summary>
+        SKBitmap Picture(int canvas)
         {
             string file = Path.Combine(folder, canvas + ".png");
             Run($"png {canvas} {file}");
-            using (var b = SKBitmap.Decode(file))
+            return SKBitmap.Decode(file);
+        }
+
+        /// <summary>Whether any pixel of canvas N has the colour.</summary>
+        bool Shows(int canvas, SKColor colour)
+        {
+            using (var b = Picture(canvas))
                 return b.Pixels.Contains(colour);
         }
 
@@ -82,9 +88,7 @@ namespace Brain.Tests
             Assert.True(Shows(0, SKColors.Fuchsia));
             Assert.True(Shows(1, SKColors.Fuchsia));
             Assert.False(Shows(1, SKColors.Red));
-            string polar = Path.Combine(folder, "polar.png");
-            Run($"png 0 {polar}");
-            using (var b = SKBitmap.Decode(polar))   // the path starts one increment out: the centre shows the 90° head line
+            using (var b = Picture(0))   // the polar path starts one increment out: the centre shows the 90° head line
                 Assert.Equal(SKColors.Blue, b.GetPixel(b.Width / 2, b.Height / 2));
             Run("back", "row 0");
             Assert.True(Shows(1, SKColors.Red));
