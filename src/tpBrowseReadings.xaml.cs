@@ -293,7 +293,7 @@ namespace Brain
             InclinometricTest t = new InclinometricTest();
             resFile = GetResFileName(resFile);
             t.Type = InclinometricTest.TYPE.VERTICAL;
-            t.ValueUnit = BrainDevice.Sensor.UNITSV2[(ushort)BrainDevice.Sensor.UNITS.SPIRALOMETRIC];
+            t.ValueUnit = BrainDevice.Sensor.UNITSV2[BrainDevice.Sensor.UNITS.SPIRALOMETRIC];
             t.DepthUnit = InclinometricTest.DEPTHUNIT.METER;
             t.Runs = new InclinometricTest.RUN[2];
             t.Runs[0] = InclinometricTest.RUN.TREX_UP;
@@ -775,9 +775,8 @@ namespace Brain
         private double[] getSin(double[] values, CFG_SENSOR_UNIT unit, double alpha)
         {
             double[] s = new double[values.Length];
-            ushort us = unit.Value;
 
-            switch (us)
+            switch (unit.Value)
             {
                 case UNITS.INCLINATIONMRAD:
                 {
@@ -949,10 +948,10 @@ namespace Brain
                         // Each axis is the difference of two opposite probe positions (0 and 2, or
                         // 1 and 3); the sign is flipped, and the result is halved further down,
                         // which averages the two readings.
-                        double x01 = -(a[0] - a[2]);
-                        double x11 = -(a[1] - a[3]);
-                        double x02 = -(b[0] - b[2]);
-                        double x21 = -(b[1] - b[3]);
+                        double dA1A3 = -(a[0] - a[2]);
+                        double dA2A4 = -(a[1] - a[3]);
+                        double dB1B3 = -(b[0] - b[2]);
+                        double dB2B4 = -(b[1] - b[3]);
 						double incx, incy;
 
                         // The mask records which of the four positions the test measured: 5 is
@@ -961,25 +960,25 @@ namespace Brain
                         switch (mask)
                         {
                             case 5:
-                                incx = x02 / 2;
-                                incy = x01 / 2;
+                                incx = dB1B3 / 2;
+                                incy = dA1A3 / 2;
                                 break;
                             case 10:
-                                incx = x11 / 2;
-                                incy = x21 / 2;
+                                incx = dA2A4 / 2;
+                                incy = dB2B4 / 2;
                                 break;
                             // With all four positions, the 0/2 pair is preferred and the 1/3 pair
                             // is used only when the 0/2 differences are NaN or infinite.
                             case 15:
-                                if (isValid(x01) && isValid(x02))
+                                if (isValid(dA1A3) && isValid(dB1B3))
                                 {
-                                    incx = x02 / 2;
-                                    incy = x01 / 2;
+                                    incx = dB1B3 / 2;
+                                    incy = dA1A3 / 2;
                                 }
                                 else
                                 {
-                                    incx = x11 / 2;
-                                    incy = x21 / 2;
+                                    incx = dA2A4 / 2;
+                                    incy = dB2B4 / 2;
                                 }
                                 break;
                             default:
@@ -1036,7 +1035,6 @@ namespace Brain
                 
             int w = e.Info.Width;
             int h = e.Info.Height;
-            bool ru = w > h;
             int dim = Min(w, h) / 30;
             SKPaint skpRulers = createPaint(skcRulers);
             skpRulers.TextSize = dim;
@@ -1117,30 +1115,30 @@ namespace Brain
             skpGraph1.TextSize = skpGraph2.TextSize = dim;
             skpRulers.Style = SKPaintStyle.StrokeAndFill;
 
-            float a = h - 4 - 2 * dim;
+            float legendY = h - 4 - 2 * dim;
             float x0 = 2;
             float x = 2 + dim * 1.5f;
-            SKRect r2 = new SKRect(x0 + 2, a - 2, x0 + dim - 2, a - dim + 2);
+            SKRect swatch = new SKRect(x0 + 2, legendY - 2, x0 + dim - 2, legendY - dim + 2);
 
-            canvas.DrawRect(r2, skpGraph1);
-            canvas.DrawText("UP", x, a, skpGraph1);
+            canvas.DrawRect(swatch, skpGraph1);
+            canvas.DrawText("UP", x, legendY, skpGraph1);
             
-            r2.Offset(0, dim);
-            a += dim;
+            swatch.Offset(0, dim);
+            legendY += dim;
             
-            canvas.DrawRect(r2, skpGraph2);
-            canvas.DrawText("DOWN", x, a, skpGraph2);
-            a += dim;
+            canvas.DrawRect(swatch, skpGraph2);
+            canvas.DrawText("DOWN", x, legendY, skpGraph2);
+            legendY += dim;
 
             if (g.reference != null)
             {
-                canvas.DrawText("Ref: " + g.reference, x, a, skpRulers);
+                canvas.DrawText("Ref: " + g.reference, x, legendY, skpRulers);
             }
             else
             {
                 skpRulers.Color = SKColors.Red;
                 // g.reference is null in this branch, so only "ABSOLUTE" is shown.
-                canvas.DrawText("ABSOLUTE" + g.reference, x0 + 2, a, skpRulers);
+                canvas.DrawText("ABSOLUTE" + g.reference, x0 + 2, legendY, skpRulers);
                 skpRulers.Color = skcRulers;
             }
             skpGraph1.StrokeWidth = GRAPH_LINE_WIDTH;
@@ -1157,14 +1155,14 @@ namespace Brain
                     // Depths are stored as negative numbers, so negating them gives positive
                     // values on the downward axis. Gaps (NaN) break the line instead of bridging
                     // it.
-                    float x1 = firstY.linearize(-g.graphItems[j].depth);
-                    float x2 = firstX.linearize(g.graphItems[j].data[i]);
-                    if (!float.IsNaN(py) && !float.IsNaN(x1) && !float.IsNaN(px) && !float.IsNaN(x2))
+                    float cy = firstY.linearize(-g.graphItems[j].depth);
+                    float cx = firstX.linearize(g.graphItems[j].data[i]);
+                    if (!float.IsNaN(py) && !float.IsNaN(cy) && !float.IsNaN(px) && !float.IsNaN(cx))
                     {
-                        canvas.DrawLine(px, py, x2, x1, skp);
+                        canvas.DrawLine(px, py, cx, cy, skp);
                     }
-                    py = x1;
-                    px = x2;
+                    py = cy;
+                    px = cx;
                 }
             }
         }
@@ -1204,9 +1202,9 @@ namespace Brain
             skp.Color = c;
             skp.Style = SKPaintStyle.Stroke;
             skp.StrokeWidth = GRAPH_LINE_WIDTH;
-            float a1 = (float)(Math.Sin(a * 0.01745329238474369) * r);
-            float b1 = (float)(Math.Cos(a * 0.01745329238474369) * r);
-            canvas.DrawLine(x, y, x + a1, y - b1, skp);
+            float dx = (float)(Math.Sin(a * 0.01745329238474369) * r);
+            float dy = (float)(Math.Cos(a * 0.01745329238474369) * r);
+            canvas.DrawLine(x, y, x + dx, y - dy, skp);
         }
 
         /// <summary>
@@ -1223,7 +1221,6 @@ namespace Brain
 
             int w = e.Info.Width;
             int h = e.Info.Height;
-            bool ru = w > h;
             int dim = Min(w, h) / 30;
             SKPaint skpRulers = createPaint(skcRulers);
             SKPaint skpRulersLight = createPaint(skcRulersLight);
@@ -1309,28 +1306,28 @@ namespace Brain
             
             for (int i = 0; i < 360; i += 30)
             {
-                float a1 = (float)(Math.Sin(i * 0.01745329238474369) * R);
-                float b1 = (float)(Math.Cos(i * 0.01745329238474369) * R);
-                canvas.DrawLine(x0, y0, x0 + a1, y0 - b1, skpRulersLight);
+                float dx = (float)(Math.Sin(i * 0.01745329238474369) * R);
+                float dy = (float)(Math.Cos(i * 0.01745329238474369) * R);
+                canvas.DrawLine(x0, y0, x0 + dx, y0 - dy, skpRulersLight);
                 float k = (R + skpRulers.FontMetrics.CapHeight) / R;
-                a1 *= k;
-                b1 *= k;
-                float b2 = skpRulers.MeasureText(i.ToString());
-                float a2 = skpRulers.FontMetrics.CapHeight;
+                dx *= k;
+                dy *= k;
+                float labelWidth = skpRulers.MeasureText(i.ToString());
+                float capHeight = skpRulers.FontMetrics.CapHeight;
                 // Labels on the left half are shifted left by their full width, and labels near
                 // the vertical axis by half their width, so the text stays outside the circle.
                 if (Math.Sin(i * 0.01745329238474369) < -0.001)
                 {
-                    a1 -= b2;
+                    dx -= labelWidth;
                 }
                 else
                     if (Math.Sin(i * 0.01745329238474369) < 0.001)
                 {
-                    a1 -= b2 / 2;
+                    dx -= labelWidth / 2;
                 }
-                b1 -= a2 / 3;
+                dy -= capHeight / 3;
 
-                drawText(canvas, i + (i == 0 ? " N" : ""), x0 + a1, y0 - b1, skpRulers, 0);
+                drawText(canvas, i + (i == 0 ? " N" : ""), x0 + dx, y0 - dy, skpRulers, 0);
 
             }
 
@@ -1348,10 +1345,8 @@ namespace Brain
                     s = s + " " + g.unitValue;
                 drawText(canvas, s, x0 + skpRulers.TextSize, y0 - v + skpRulers.TextSize / 2, skpRulers, 0);
             }
-            // The names are swapped relative to their contents (ca holds the sine); the rotation
-            // below relies on that.
-            float ca = (float)Math.Sin(Math.PI / 180 * g.azimuth);
-            float sa = (float)Math.Cos(Math.PI / 180 * g.azimuth);
+            float sinAz = (float)Math.Sin(Math.PI / 180 * g.azimuth);
+            float cosAz = (float)Math.Cos(Math.PI / 180 * g.azimuth);
             float pX = x0;
             float pY = y0;
             bool first = true;
@@ -1364,8 +1359,8 @@ namespace Brain
                 float x1Val = i < g.graphItems.Length ? -g.graphItems[i].data[1] * Unit : float.NaN;
                 if (areValid(x0Val, x1Val))
                 {
-                    accx = pX + (x0Val * sa - x1Val * ca) * f;
-                    accy = pY + (x0Val * ca + x1Val * sa) * f;
+                    accx = pX + (x0Val * cosAz - x1Val * sinAz) * f;
+                    accy = pY + (x0Val * sinAz + x1Val * cosAz) * f;
                     // The first valid point only starts the path; every point moves the pen, so
                     // each increment is summed into the drawn path.
                     if (!first)
@@ -1378,8 +1373,6 @@ namespace Brain
                 }
             }
             skp.StrokeWidth = 1;
-
-            SKRect rect = (SKRect)e.Info.Rect;
         }
 
         private void drawInclinometricModulusV(SKPaintSurfaceEventArgs e)
@@ -1397,7 +1390,6 @@ namespace Brain
 
             int w = e.Info.Width;
             int h = visualizedH;
-            bool ru = w > h;
             int dim = Min(w, h) / 30;
             SKPaint skpRulers = createPaint(skcRulers);
             skpRulers.TextSize = dim;
@@ -1526,19 +1518,19 @@ namespace Brain
             }
 
             skpRulers.Style = SKPaintStyle.StrokeAndFill;
-            float b1 = h - 4 - dim;
+            float legendY = h - 4 - dim;
             float x0 = 2;
             if (g.reference != null)
             {
-                canvas.DrawText("Ref: " + g.reference, x0, b1, skpRulers);
+                canvas.DrawText("Ref: " + g.reference, x0, legendY, skpRulers);
             }
             else
             {
                 skpRulers.Color = SKColors.Red;
-                canvas.DrawText("ABSOLUTE" + g.reference, x0, b1, skpRulers);
+                canvas.DrawText("ABSOLUTE" + g.reference, x0, legendY, skpRulers);
                 skpRulers.Color = skcRulers;
             }
-            b1 -= dim;
+            legendY -= dim;
         }
 
         private void drawInclinometricModulus(SKPaintSurfaceEventArgs e)
