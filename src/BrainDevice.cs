@@ -432,13 +432,13 @@ namespace Brain {
 
             // BitConverter uses the platform's byte order. On Android (little-endian) byte 2 is
             // the low byte of the mask.
-            UInt16 E = BitConverter.ToUInt16(data, 2);
+            UInt16 channelMask = BitConverter.ToUInt16(data, 2);
 
             // st counts the floats consumed. It only moves on for set bits, so float k belongs to
             // the k-th set bit, not to channel k.
             int st = 0;
             for (int c = 0; c < 15; c++) {
-                if ((E & (1 << c)) != 0) {
+                if ((channelMask & (1 << c)) != 0) {
                     // Stops at the first channel whose float would run past the payload, so a
                     // short payload updates only the channels it fully holds.
                     if (data.Length >= 4 + (st + 1) * 4) {
@@ -592,7 +592,7 @@ namespace Brain {
 
             if (sm3.chModbusResponse != null) { await sm3.device.UnsubscribeCharacteristic(sm3.chModbusResponse, sm3.notify); }
 
-            bool r = await BLE.ble().DisconnectAsync(sm3.device);
+            await BLE.ble().DisconnectAsync(sm3.device);
         }
 
         /// <summary>
@@ -639,8 +639,7 @@ namespace Brain {
                 sm3.BatteryPValue = buf[0];
             }
 
-            bool rV = await sm3.Setup();
-            if (!rV) {
+            if (!await sm3.Setup()) {
                 ushort[] val = { (ushort)((sm3.Version.Major << 8) + sm3.Version.Minor) };
 
                 ModbusOverBLE MBOBLE = new ModbusOverBLE(sm3, 3000);
@@ -655,7 +654,7 @@ namespace Brain {
 
                 // Blocks on the async disconnect with .Result inside an async method, unlike
                 // disconnectBrainDevice, which awaits.
-                bool rB = BLE.ble().DisconnectAsync(sm3.device).Result;
+                _ = BLE.ble().DisconnectAsync(sm3.device).Result;
                 return null;
             }
 
@@ -673,13 +672,13 @@ namespace Brain {
             ushort[] regs = null;
             Hardware = new HardwareID();
 
-            int R = 0;
+            int attempt = 0;
             // Up to four attempts. Note the exit test checks the length but the fallback below
             // only checks for null, so a wrong-length reply after four tries still continues.
-            while (R < 4) {
+            while (attempt < 4) {
                 regs = await MBOBLE.ReadVirtualRegisters(0xFF, 0x0000, 14);
                 if ((regs != null) && (regs.Length == 14)) { break; }
-                R++;
+                attempt++;
             }
 
             if (regs == null) {
@@ -704,12 +703,12 @@ namespace Brain {
                 // echo is accepted without comparison.
                 ushort[] newRegs = new ushort[14] { regs[0], ZERO, ZERO, ZERO, Cydle, regs[5], (ushort)(Brain.Helpers.Settings.TimeoutBrain * 60), regs[7], regs[8], regs[9], regs[10], regs[11], regs[12], regs[13] };
                 try {
-                    ushort[] regs2;
+                    ushort[] echoedRegs;
 
-                    regs2 = await MBOBLE.WriteVirtualRegisters(0xFF, 0xF1FA, newRegs);
-                    if ((regs2 != null) && (regs2.Length == newRegs.Length)) {
-                        for (int c = 0; c < regs2.Length; c++) {
-                            if (regs2[c] != newRegs[c]) {
+                    echoedRegs = await MBOBLE.WriteVirtualRegisters(0xFF, 0xF1FA, newRegs);
+                    if ((echoedRegs != null) && (echoedRegs.Length == newRegs.Length)) {
+                        for (int c = 0; c < echoedRegs.Length; c++) {
+                            if (echoedRegs[c] != newRegs[c]) {
                                 return false;
                             }
                         }
@@ -757,11 +756,11 @@ namespace Brain {
                     // bytes 0x12, 0x34, 0x56 give 123456.
                     byte[] buf = {BitConverter.GetBytes(regs[0])[1], BitConverter.GetBytes(regs[1])[0], BitConverter.GetBytes(regs[1])[1]};
 
-                    UInt32 N = (uint)(((int)(buf[0] & 0xF0) >> 4) * 100000);
+                    UInt32 N = (uint)(((buf[0] & 0xF0) >> 4) * 100000);
                     N = N + ((uint)(buf[0] & 0xF) * 10000);
-                    N = N + (uint)(((int)(buf[1] & 0xF0) >> 4) * 1000);
+                    N = N + (uint)(((buf[1] & 0xF0) >> 4) * 1000);
                     N = N + ((uint)(buf[1] & 0xF) * 100);
-                    N = N + (uint)(((int)(buf[2] & 0xF0) >> 4) * 10);
+                    N = N + (uint)(((buf[2] & 0xF0) >> 4) * 10);
                     N = N + (uint)(buf[2] & 0xF);
 
                     Probe.Serial = ((char)(regs[0] & 0xFF)).ToString() + N.ToString("000000");
@@ -783,11 +782,11 @@ namespace Brain {
 
                 /* Sensor Channels */
                 ushort NR = 15 * 4;
-                R = 0;
-                while (R < 4) {
+                attempt = 0;
+                while (attempt < 4) {
                     regs = await MBOBLE.ReadVirtualRegisters(0xFF, 0x0380, NR);
                     if ((regs != null) && (regs.Length == NR)) { break; }
-                    R++;
+                    attempt++;
                 }
 
                 // Same caveat as the first retry loop: a wrong-length non-null reply passes here
@@ -1102,7 +1101,7 @@ namespace Brain {
                         // Unit 34 derives its decimals from the last alfa passed to FormatString:
                         // 6 - floor(log10(alfa)), floored at 0. Example: alfa 20000 gives 6 - 4 =
                         // 2.
-                        if (Value == 34 && !double.IsNaN(alfa4Decimals)) {
+                        if (Value == Sensor.UNITS.INCLINATIONMM2000 && !double.IsNaN(alfa4Decimals)) {
                             int d = 0;
                             try {
                                 d = (int)Math.Max(0, 6 - Math.Floor(Math.Log10(alfa4Decimals)));
@@ -1144,7 +1143,7 @@ namespace Brain {
                 /// </summary>
                 public string FormatString(double alfa = 20000, int lessDecimal = 0) {
                     string s = "###0.";
-                    if (Value == 34) {
+                    if (Value == Sensor.UNITS.INCLINATIONMM2000) {
                         alfa4Decimals = alfa;
                         int d = 0;
                         try {
@@ -1252,7 +1251,7 @@ namespace Brain {
 
                         // When no unit matched, unit is still null here and this dereference
                         // throws. Callers rely on every unit register being listed in UNITSV2.
-                        if (unit.Value == 0x1B) { // sinα
+                        if (unit.Value == UNITS.INCLINATIONSIN) { // sinα
                             amplitude = 1;
                         }
                         else {

@@ -140,7 +140,7 @@ namespace Brain {
 				if (val < 0)
 					val = 0.0f;
 				if (val > height)
-					val = (float)height;
+					val = height;
 			}
 			return (Single)val;
 		}
@@ -240,7 +240,7 @@ namespace Brain {
                     foreach (Single value in rs.Steps)
                     {
                         paint.Color = new SKColor(119, 188, 116);
-                        y = Y(height, (Single)(-value));
+                        y = Y(height, -value);
                         e.Surface.Canvas.DrawCircle(left + itemWidth - paint.StrokeWidth / 2, top + y, paint.StrokeWidth / 3, paint);
                     }
                 }

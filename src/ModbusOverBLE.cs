@@ -156,7 +156,7 @@ namespace Brain
         private void Device_Notify(object sender, BrainDevice.NotifyEventArgs e)
         {
             // Only notifications on this characteristic carry Modbus reply strips.
-            if (e.Characteristic == "ba10000d-2189-4594-aee5-9c304e5ffecd")
+            if (e.Characteristic == BrainDevice.BRAIN_UUID_MODBUS_RESPONSE_CHAR)
             {
                 if (receivedStrips == null)
                     receivedStrips = new SortedDictionary<byte, byte[]>();
