@@ -115,7 +115,7 @@ namespace Brain {
 
             mono = false;
 
-            ContentView cwtemplate = ((Element)Content).FindByName<ContentView>("cwTemplate2");
+            ContentView cwtemplate = Content.FindByName<ContentView>("cwTemplate2");
             if (cwtemplate != null) {
                 if (cwtemplate is iInclinometricReadTemplate) {
                     InclinometricReadTemplate = (iInclinometricReadTemplate)cwtemplate;
@@ -135,20 +135,20 @@ namespace Brain {
             // Audio signal On test end
             //
             System.Reflection.Assembly assembly = typeof(App).GetTypeInfo().Assembly;
-            Stream audioStreamStream = assembly.GetManifestResourceStream(GetResFileName("Bing-sound.mp3"));
-            if (audioStreamStream == null) {
+            Stream audioStream = assembly.GetManifestResourceStream(GetResFileName("Bing-sound.mp3"));
+            if (audioStream == null) {
                 string[] resources = assembly.GetManifestResourceNames();
                 foreach (string s in resources) {
                     if (s.EndsWith("Bing-sound.mp3")) {
-                        audioStreamStream = assembly.GetManifestResourceStream(s);
+                        audioStream = assembly.GetManifestResourceStream(s);
                         break;
                     }
                 }
             }
             player = Plugin.SimpleAudioPlayer.CrossSimpleAudioPlayer.Current;
             // Without the sound resource the player stays unloaded.
-            if (audioStreamStream != null) {
-                player.Load(audioStreamStream);
+            if (audioStream != null) {
+                player.Load(audioStream);
             }
             //
             // Audio signal On test end
@@ -193,10 +193,10 @@ namespace Brain {
                 // Known units override the channel amplitude as the stability threshold. Any other
                 // unit keeps the amplitude itself.
                 switch (device.Probe.Channels[0].Unit.Value) {
-                case 28: channelStabilityA = 30.0; channelStabilityB = 30.0; break; //°
-                case 27: channelStabilityA = 0.86; channelStabilityB = 0.86; break; //mm
-                case 32: channelStabilityA = 500.0; channelStabilityB = 500.0; break; // ADimA
-                case 33: channelStabilityA = 6.0; channelStabilityB = 6.0; break; // ADimL
+                case BrainDevice.Sensor.UNITS.INCLINATIONDEGREE: channelStabilityA = 30.0; channelStabilityB = 30.0; break; //°
+                case BrainDevice.Sensor.UNITS.INCLINATIONSIN: channelStabilityA = 0.86; channelStabilityB = 0.86; break; //mm
+                case BrainDevice.Sensor.UNITS.INCLINATIONTAN: channelStabilityA = 500.0; channelStabilityB = 500.0; break; // ADimA
+                case BrainDevice.Sensor.UNITS.INCLINATIONINVERSETAN: channelStabilityA = 6.0; channelStabilityB = 6.0; break; // ADimL
                 }
                 stabilityA = new Stability(Settings.NotifyMeasureStability, channelStabilityA, Settings.MeasureStability, Settings.MeasureStabilityReadings);
                 stabilityB = new Stability(Settings.NotifyMeasureStability, channelStabilityB, Settings.MeasureStability, Settings.MeasureStabilityReadings);
@@ -351,12 +351,12 @@ namespace Brain {
                             bRead.Text = caption;
                         }
 
-                        bool bB = true;
+                        bool stableB = true;
                         if (!mono) {
-                            bB = stabilityB.isStable();
+                            stableB = stabilityB.isStable();
                         }
 
-                        Color bkColor = stabilityA.isStable() & bB ? BUTTONS_COLOR.COLOR_STABLE : BUTTONS_COLOR.COLOR_INSTABLE;
+                        Color bkColor = stabilityA.isStable() & stableB ? BUTTONS_COLOR.COLOR_STABLE : BUTTONS_COLOR.COLOR_INSTABLE;
                         if (bRead.BackgroundColor.ToString() != bkColor.ToString()) {
                             bRead.BackgroundColor = bkColor;
                         }
@@ -409,7 +409,7 @@ namespace Brain {
         void Device_Notify(object sender, BrainDevice.NotifyEventArgs e) {
             // Only this characteristic counts as live data for the lost-probe timer and the
             // display refresh.
-            if (e.Characteristic.Equals("ba10000b-2189-4594-aee5-9c304e5ffecd")) {
+            if (e.Characteristic.Equals(BrainDevice.BRAIN_UUID_READINGS_CHAR)) {
 
                 lastTimeDataReceived = DateTime.Now;
                 lostMessageShown = false;
@@ -702,7 +702,7 @@ namespace Brain {
 
             // Unit 34 shows the channel amplitude in the label. An amplitude of 2 shows as
             // "[2Sinα]".
-            if (device.Probe.Channels[ch].Unit.Value == 34) {
+            if (device.Probe.Channels[ch].Unit.Value == BrainDevice.Sensor.UNITS.INCLINATIONMM2000) {
                 return "[" + device.Probe.Channels[ch].Amplitude.ToString() + "Sinα]";
             }
 
@@ -719,7 +719,7 @@ namespace Brain {
                 return string.Empty;
             }
 
-            if (device.Probe.Channels[ch].Unit.Value == 34) {
+            if (device.Probe.Channels[ch].Unit.Value == BrainDevice.Sensor.UNITS.INCLINATIONMM2000) {
                 return "[" + device.Probe.Channels[ch].Amplitude.ToString() + "Sinα]";
             }
 

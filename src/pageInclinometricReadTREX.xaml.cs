@@ -46,8 +46,7 @@ namespace Brain
         ISimpleAudioPlayer player;
 
         /// <summary>
-        /// Settling wait in seconds, 30 minutes. The timer and UpdateRead write the same span out
-        /// as 30 * 60.
+        /// Settling wait in seconds, 30 minutes.
         /// </summary>
         const int TIMEOUT = 1800;
 
@@ -152,8 +151,6 @@ namespace Brain
             {
                 GetCurrentLocation();
             }
-
-            Assembly assembly = typeof(App).GetTypeInfo().Assembly;
 
             buttons_color = new BUTTONS_COLOR(Content);
         }
@@ -264,13 +261,11 @@ namespace Brain
                     if (timerStopped)
                         return true;
 
-                    double seconds = 30 * 60;
-
                     TimeSpan timeSpan;
 
                     timeSpan = (DateTime.Now - Start);
                     // Time left in the wait. For example, 10 minutes after Start this gives 20:00.
-                    timeSpan = TimeSpan.FromSeconds(seconds - timeSpan.TotalSeconds);
+                    timeSpan = TimeSpan.FromSeconds(TIMEOUT - timeSpan.TotalSeconds);
                     // When the wait runs out, one refresh switches the Read button from the
                     // countdown to ring detection, and the countdown stops.
                     if (timeSpan.TotalSeconds <= 0)
@@ -775,7 +770,7 @@ namespace Brain
 
                 // During the 30-minute wait only the live values refresh. The ring state is left
                 // alone, so the timer keeps its countdown on the Read button.
-                if ((DateTime.Now - Start).TotalSeconds < 30 * 60)
+                if ((DateTime.Now - Start).TotalSeconds < TIMEOUT)
                     return;
 
                 // This call also feeds mm into the stability window, so the ring state moves only
@@ -869,7 +864,7 @@ namespace Brain
         /// </summary>
         private void Device_Notify(object sender, BrainDevice.NotifyEventArgs e)
         {
-            if (e.Characteristic.Equals("ba10000b-2189-4594-aee5-9c304e5ffecd"))
+            if (e.Characteristic.Equals(BrainDevice.BRAIN_UUID_READINGS_CHAR))
             {
                 lastTimeDataReceived = DateTime.Now;
                 lostMessageShown = false;
@@ -949,11 +944,11 @@ namespace Brain
                     return false;
                 }
 
-                InclinometricTest.RUN[] rr = getNextRuns();
+                InclinometricTest.RUN[] nextRuns = getNextRuns();
 
-                if (rr.Length != 0)
+                if (nextRuns.Length != 0)
                 {
-                    selectNextRun(rr);
+                    selectNextRun(nextRuns);
                     // Back is disabled at this point so an undo cannot cross into a run that is
                     // already finished.
                     buttons_color.SetIsButtonEnabled(bBack, false);
@@ -977,9 +972,9 @@ namespace Brain
         /// </summary>
         private void bRead_Clicked(object sender, EventArgs e)
         {
-            if ((DateTime.Now - Start).TotalSeconds < 30 * 60)
+            if ((DateTime.Now - Start).TotalSeconds < TIMEOUT)
             {
-                this.Start = DateTime.Now.AddSeconds(-1801);
+                this.Start = DateTime.Now.AddSeconds(-TIMEOUT - 1);
                 UpdateRead();
                 return;
             }
