@@ -311,7 +311,7 @@ namespace Brain
             azimuth = 0.0;
             // The default unit is stored as an index into BrainDevice.Sensor.UNITSV2, the same way
             // as a value set through ValueUnit.
-            valueUnit = 26;
+            valueUnit = BrainDevice.Sensor.UNITS.INCLINATIONMRAD;
             amplitude = Double.NaN;
             direction = DIRECTION.NONE;
             latitude = Double.NaN;
@@ -356,7 +356,7 @@ namespace Brain
             // The run list ends at the 0xFF marker and holds no count. This is why RUN.LAST is
             // 0xFF and must never be stored as a real run; with no marker, the loop runs past the
             // end of the array and throws.
-            while (data[n] != 0xFF)
+            while (data[n] != (byte)RUN.LAST)
                 runL.Add((RUN)data[n++]);
             runs = runL.ToArray();
             // This skips the 0xFF marker so the depth unit is read from the next byte.
@@ -458,7 +458,7 @@ namespace Brain
             //RUNS ******************************
             for (int i = 0; i < runs.Length; i++)
                 ret.Add((byte)runs[i]);
-            ret.Add(0xFF);
+            ret.Add((byte)RUN.LAST);
 
             //DEPTH UNIT ******************************
             ret.Add((byte)depthUnit);

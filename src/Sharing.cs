@@ -12,12 +12,12 @@ namespace Brain
     /// </summary>
     public class Sharing : iSHARING
     {
-        protected override void Share(Site s, Tube2 u, Test t, Test r, string x)
+        protected override void Share(Site s, Tube2 u, Test t, Test r, string content)
         {
             string folder = Path.Combine(DataBase.Folder, "exports");
             Directory.CreateDirectory(folder);
-            string file = Path.Combine(folder, FixFileName(s.Name + "_" + u.Name + "_" + t.Number) + (x.StartsWith("<") ? ".xml" : ".txt"));
-            File.WriteAllText(file, x);
+            string file = Path.Combine(folder, FixFileName(s.Name + "_" + u.Name + "_" + t.Number) + (content.StartsWith("<") ? ".xml" : ".txt"));
+            File.WriteAllText(file, content);
 #pragma warning disable CS0618 // Il tipo o il membro è obsoleto
             Device.OpenUri(new Uri(file));
 #pragma warning restore CS0618 // Il tipo o il membro è obsoleto

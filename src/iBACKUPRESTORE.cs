@@ -117,13 +117,13 @@ namespace Brain
                                     mem.Flush();
                                     Write(mem.ToArray());
                                 }
-                                catch (Exception Ai) { Console.WriteLine(Ai.Message); }
+                                catch (Exception ex) { Console.WriteLine(ex.Message); }
                             }
                         }
-                        catch (Exception At) { Console.WriteLine(At.Message); }
+                        catch (Exception ex) { Console.WriteLine(ex.Message); }
                     }
                 }
-                catch (Exception As) { Console.WriteLine(As.Message); }
+                catch (Exception ex) { Console.WriteLine(ex.Message); }
             }
 
             return true;
@@ -164,35 +164,35 @@ namespace Brain
                 }
                 if (T == typeof(string))
                 {
-                    string VDT = (string)P.GetValue(O, null);
-                    if (VDT == null) VDT = string.Empty;
+                    string VS = (string)P.GetValue(O, null);
+                    if (VS == null) VS = string.Empty;
                     VT = V2TYPE.TYPE_STRING;
-                    V = System.Text.Encoding.UTF8.GetBytes(VDT);
+                    V = System.Text.Encoding.UTF8.GetBytes(VS);
                 }
                 if (T == typeof(double))
                 {
-                    double VDT = (double)P.GetValue(O, null);
+                    double VD = (double)P.GetValue(O, null);
                     VT = V2TYPE.TYPE_DOUBLE;
-                    V = BitConverter.GetBytes(VDT);
+                    V = BitConverter.GetBytes(VD);
                 }
                 if (T == typeof(bool))
                 {
-                    bool VDT = (bool)P.GetValue(O, null);
+                    bool VB = (bool)P.GetValue(O, null);
                     VT = V2TYPE.TYPE_BOOLEAN;
-                    V = BitConverter.GetBytes(VDT);
+                    V = BitConverter.GetBytes(VB);
                 }
                 if (T == typeof(int))
                 {
-                    int VDT = (int)P.GetValue(O, null);
+                    int VI = (int)P.GetValue(O, null);
                     VT = V2TYPE.TYPE_INT32;
-                    V = BitConverter.GetBytes(VDT);
+                    V = BitConverter.GetBytes(VI);
                 }
                 if (T == typeof(byte[]))
                 {
-                    byte[] VDT = (byte[])P.GetValue(O, null);
-                    if (VDT == null) continue;
+                    byte[] VBA = (byte[])P.GetValue(O, null);
+                    if (VBA == null) continue;
                     VT = V2TYPE.TYPE_BYTES;
-                    V = VDT;
+                    V = VBA;
                 }
                 if (VT == V2TYPE.TYPE_NONE)
                 {
@@ -247,13 +247,13 @@ namespace Brain
                                 {
                                     Write(ToBytes(E));
                                 }
-                                catch (Exception Ai) { Console.WriteLine(Ai.Message); }
+                                catch (Exception ex) { Console.WriteLine(ex.Message); }
                             }
                         }
-                        catch (Exception At) { Console.WriteLine(At.Message); }
+                        catch (Exception ex) { Console.WriteLine(ex.Message); }
                     }
                 }
-                catch (Exception As) { Console.WriteLine(As.Message); }
+                catch (Exception ex) { Console.WriteLine(ex.Message); }
             }
 
             Console.WriteLine("BKPV2:>END");
@@ -344,7 +344,7 @@ namespace Brain
                             if (CNT) S.Create();
                             continue;
                         }
-                        catch (Exception Sk) { Console.WriteLine(Sk.Message); S = null; }
+                        catch (Exception ex) { Console.WriteLine(ex.Message); S = null; }
                     }
 
                     if (S != null)
@@ -367,7 +367,7 @@ namespace Brain
                                 if (CNT) T.Create();
                                 continue;
                             }
-                            catch (Exception Cs) { Console.WriteLine(Cs.Message); T = null; }
+                            catch (Exception ex) { Console.WriteLine(ex.Message); T = null; }
                         }
                     }
 
@@ -391,21 +391,20 @@ namespace Brain
                                     }
                                     if (CNT) E.Create();
                                 }
-                                catch (Exception Bu) { Console.WriteLine(Bu.Message); E = null; }
+                                catch (Exception ex) { Console.WriteLine(ex.Message); E = null; }
                             }
                         }
                     }
                 }
 
             }
-            catch (Exception Gw) { Console.WriteLine(Gw.Message); return false; }
+            catch (Exception ex) { Console.WriteLine(ex.Message); return false; }
         }
 
         bool SetPropertyValue(object O, string P, V2TYPE T, byte[] V)
         {
             foreach (PropertyInfo PIF in O.GetType().GetProperties())
             {
-                Type TND = Nullable.GetUnderlyingType(PIF.PropertyType) ?? PIF.PropertyType;
                 if (PIF.GetCustomAttributes(false).Any(an => an is SQLite.IgnoreAttribute))
                     continue;
                 if (!PIF.CanWrite) continue;
@@ -485,7 +484,7 @@ namespace Brain
                     SetPropertyValue(O, N, T, bytes);
                 }
             }
-            catch (Exception Rc) { Console.WriteLine(Rc.Message); return null; }
+            catch (Exception ex) { Console.WriteLine(ex.Message); return null; }
         }
 
         private bool FromBytesV2()
@@ -555,7 +554,7 @@ namespace Brain
                             if (CNT) S.Create();
                             continue;
                         }
-                        catch (Exception Sk) { Console.WriteLine(Sk.Message); S = null; }
+                        catch (Exception ex) { Console.WriteLine(ex.Message); S = null; }
                     }
 
                     if (S != null)
@@ -578,7 +577,7 @@ namespace Brain
                                 if (CNT) T.Create();
                                 continue;
                             }
-                            catch (Exception Cs) { Console.WriteLine(Cs.Message); T = null; }
+                            catch (Exception ex) { Console.WriteLine(ex.Message); T = null; }
                         }
 
                         if (O is Tube2)
@@ -599,7 +598,7 @@ namespace Brain
                                 if (CNT) T2.Create(); 
                                 continue;
                             }
-                            catch (Exception Cs) { Console.WriteLine(Cs.Message); T2 = null; }
+                            catch (Exception ex) { Console.WriteLine(ex.Message); T2 = null; }
                         }
 
 
@@ -620,7 +619,7 @@ namespace Brain
                                 if (CNT) E.Create();
                                 continue;
                             }
-                            catch (Exception Bu) { Console.WriteLine(Bu.Message); E = null; }
+                            catch (Exception ex) { Console.WriteLine(ex.Message); E = null; }
                         }
                     }
 
@@ -644,7 +643,7 @@ namespace Brain
                                     }
                                     if (CNT) E.Create();
                                 }
-                                catch (Exception Bu) { Console.WriteLine(Bu.Message); E = null; }
+                                catch (Exception ex) { Console.WriteLine(ex.Message); E = null; }
                             }
                         }
                     }
@@ -665,14 +664,14 @@ namespace Brain
                     default: return false;
                 }
             }
-            catch (Exception Et) { Console.WriteLine(Et.Message); return false; }
+            catch (Exception ex) { Console.WriteLine(ex.Message); return false; }
         }
 
         public virtual async void Restore()
         {
             TranslateExtension te = new TranslateExtension();
-            bool A = await page.DisplayAlert(te.MyGetString("msgWarning"), te.MyGetString("msgRESTORE"), te.MyGetString("msgYes"), te.MyGetString("msgNo"));
-            if (A)
+            bool confirmed = await page.DisplayAlert(te.MyGetString("msgWarning"), te.MyGetString("msgRESTORE"), te.MyGetString("msgYes"), te.MyGetString("msgNo"));
+            if (confirmed)
             {
                 restoreFile = await Plugin.FilePicker.CrossFilePicker.Current.PickFile();
                 if (Load())

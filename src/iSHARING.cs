@@ -19,7 +19,7 @@ namespace Brain
     {
         protected EXPORT_MODE mode;
 
-        protected abstract void Share(Site s, Tube2 u, Test t, Test r,  string x);
+        protected abstract void Share(Site s, Tube2 u, Test t, Test r,  string content);
 
         private string XML(Site s, Tube2 u, Test t, Test r)
         {
@@ -348,7 +348,7 @@ namespace Brain
                         {
                             length = n * it.StepLength;
 
-                            double upRead = Double.NaN;
+                            double up = Double.NaN;
                             for (int j = i; j < reads.Count; j++)
                             {
                                 if (!reads[j].Depth.Equals(reads[i].Depth))
@@ -363,13 +363,12 @@ namespace Brain
                                         break;
                                     }
 
-                                    upRead = reads[j].Values[0];
+                                    up = reads[j].Values[0];
                                     break;
                                 }
                             }
-                            double up = upRead;
 
-                            double downRead = Double.NaN;
+                            down = Double.NaN;
                             for (int k = i; k < reads.Count; k++)
                             {
                                 if (!reads[k].Depth.Equals(reads[i].Depth))
@@ -384,12 +383,11 @@ namespace Brain
                                         break;
                                     }
 
-                                    downRead = reads[k].Values[0];
+                                    down = reads[k].Values[0];
                                     break;
                                 }
                             }
 
-                            down = downRead;
                             // When one run has no read at this depth, the other run's value stands
                             // in, so the mean is just that value. If there is no read at all, the
                             // mean becomes NaN.
@@ -469,10 +467,10 @@ namespace Brain
                         {
                             // Two value units get a fixed sensitivity. Any other unit writes the
                             // amplitude.
-                            case 0x1a:
+                            case BrainDevice.Sensor.UNITS.INCLINATIONMRAD:
                                 // Digitale
                                 sb.AppendLine("20000.00"); break;
-                            case 0x1b:
+                            case BrainDevice.Sensor.UNITS.INCLINATIONSIN:
                                 // Sonda digitale
                                 sb.AppendLine("1.00"); break;
                             default:

@@ -25,9 +25,9 @@ namespace Brain
         {
             // The platform service is resolved on every click, and it is given this page before
             // Backup runs so it can act on the current page.
-            iBACKUPRESTORE cs = DependencyService.Get<iBACKUPRESTORE>();
-            cs.setPage(this);
-            cs.Backup();
+            iBACKUPRESTORE service = DependencyService.Get<iBACKUPRESTORE>();
+            service.setPage(this);
+            service.Backup();
         }
 
         /// <summary>
@@ -36,9 +36,9 @@ namespace Brain
         private void bRestore_Clicked(object sender, EventArgs e)
         {
             // As with backup, the page is passed in first so Restore can act on the current page.
-            iBACKUPRESTORE cs = DependencyService.Get<iBACKUPRESTORE>();
-            cs.setPage(this);
-            cs.Restore();
+            iBACKUPRESTORE service = DependencyService.Get<iBACKUPRESTORE>();
+            service.setPage(this);
+            service.Restore();
         }
     }
 }
