@@ -62,19 +62,19 @@ namespace Brain
             if (!ushort.TryParse(edtBatteryLevel4.Text, out ushort pLevel4)) return;
             if (!ushort.TryParse(edtBatteryLevel5.Text, out ushort pLevel5)) return;
             if (!ushort.TryParse(edtBatteryLevel6.Text, out ushort pLevel6)) return;
-            ushort pID2 = 0;
+            ushort pZero = 0;
             int pYear = 2018 + pSerialYear.SelectedIndex;
             // Register order is the device layout: version word (major in the high byte), three
             // zero words, ID, encoded name, timeout, battery type, then six levels.
             ushort[] cfg = new ushort[]
             {
                 (ushort)((device.Version.Major << 8) + device.Version.Minor),
-                pID2,
-                pID2,
-                pID2,
+                pZero,
+                pZero,
+                pZero,
                 pID,
                 BrainDevice.EncodeName(pYear, pNumber),
-                (ushort) pTimeout,
+                pTimeout,
                 pBatteryType,
                 pLevel1,
                 pLevel2,

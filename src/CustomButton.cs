@@ -3,8 +3,7 @@ using Xamarin.Forms;
 namespace Brain
 {
     /// <summary>
-    /// Adds nothing to Button yet, but as a separate type it is not matched by
-    /// BUTTONS_COLOR.Search.
+    /// Adds nothing to Button yet; BUTTONS_COLOR.Search records it like any Button.
     /// </summary>
     public class CustomButton : Button
     {

@@ -32,7 +32,7 @@ namespace Brain
             Brain.Visual.Utilities.fixTitleBar(this);
             if (system && device != null)
             {
-                ((MenuItem)ToolbarItems[0]).Clicked += bTalraNo_Clicked;
+                ToolbarItems[0].Clicked += bTalraNo_Clicked;
             }
         }
 
@@ -157,7 +157,7 @@ namespace Brain
         {
             // Uses the translate markup extension directly so that captions built in code match
             // those declared in XAML; it is called without a service provider.
-            return ((IMarkupExtension<string>)new TranslateExtension { Text = key }).ProvideValue(null);
+            return new TranslateExtension { Text = key }.ProvideValue(null);
         }
 
         private static Style GetStyle(string key)

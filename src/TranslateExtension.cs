@@ -104,8 +104,7 @@ namespace Brain
 
         public string ProvideValue(IServiceProvider serviceProvider)
         {
-            var ret = MyGetString(Text);
-            return ret;
+            return MyGetString(Text);
         }
 
         object IMarkupExtension.ProvideValue(IServiceProvider serviceProvider)

@@ -197,7 +197,7 @@ namespace Brain
                 // Only reached when no last-known fix exists and location is available and
                 // enabled; waits at most 20 seconds. Any failure is swallowed, leaving position
                 // null so the Position button then does nothing.
-                position = await locator.GetPositionAsync(TimeSpan.FromSeconds(20), (System.Threading.CancellationToken?)null, true);
+                position = await locator.GetPositionAsync(TimeSpan.FromSeconds(20), null, true);
             }
             catch (Exception)
             {

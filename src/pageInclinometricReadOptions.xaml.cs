@@ -36,7 +36,7 @@ namespace Brain {
         /// Assigned but not read in this class.
         /// </summary>
         private int StartNumber;
-        private int[] nvNumbers;
+        private int[] testNumbers;
         private void Init() {
             // Defaults are manual delay and end-to-head direction.
             pDelay.SelectedIndex = 0;
@@ -54,12 +54,12 @@ namespace Brain {
             // Starts at -1 so a tube with no tests proposes 0; with numbers 2 and 7 it proposes 8.
             // Gaps are never filled.
             int iMax = -1;
-            var nv = DataBase.Get().getTests(site.Name, tube.Name);
-            this.nvNumbers = new int[nv.Count];
-            for (int i = 0; i < nv.Count; i++) {
-                nvNumbers[i] = nv[i].Number;
-                if (nv[i].Number > iMax) {
-                    iMax = nv[i].Number;
+            var tests = DataBase.Get().getTests(site.Name, tube.Name);
+            this.testNumbers = new int[tests.Count];
+            for (int i = 0; i < tests.Count; i++) {
+                testNumbers[i] = tests[i].Number;
+                if (tests[i].Number > iMax) {
+                    iMax = tests[i].Number;
                 }
             }
             this.edtTestNumber.Text = (iMax + 1).ToString();
@@ -76,10 +76,10 @@ namespace Brain {
             } catch(Exception) {
                 return;
             }
-            // With the parameterless constructor nvNumbers stays null and this loop throws on
+            // With the parameterless constructor testNumbers stays null and this loop throws on
             // Length.
-            for (int i = 0; i < nvNumbers.Length; i++) {
-                if (nvNumbers[i] == iTestNumber) {
+            for (int i = 0; i < testNumbers.Length; i++) {
+                if (testNumbers[i] == iTestNumber) {
                     TranslateExtension translater = new TranslateExtension();
                     this.DisplayAlert(translater.MyGetString("msgWarning"), translater.MyGetString("errTesNumberPresent"), translater.MyGetString("msgOk"));
                     return;

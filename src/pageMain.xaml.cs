@@ -174,8 +174,8 @@ namespace Brain
                 case 5: runningTest.Runs = new InclinometricTest.RUN[] { InclinometricTest.RUN.TREX_UP, InclinometricTest.RUN.TREX_DOWN }; break;
             }
             // The value unit and amplitude come from the probe's first channel when one exists.
-            // Otherwise they fall back to UNITSV2[26] and 20000.
-            runningTest.ValueUnit = device != null && device.Probe != null && device.Probe.Channels.Count > 0 ? device.Probe.Channels[0].Unit : BrainDevice.Sensor.UNITSV2[26];
+            // Otherwise they fall back to the INCLINATIONMRAD unit and 20000.
+            runningTest.ValueUnit = device != null && device.Probe != null && device.Probe.Channels.Count > 0 ? device.Probe.Channels[0].Unit : BrainDevice.Sensor.UNITSV2[BrainDevice.Sensor.UNITS.INCLINATIONMRAD];
             runningTest.Amplitude = device != null && device.Probe != null && device.Probe.Channels.Count > 0 ? device.Probe.Channels[0].Amplitude : 20000;
             runningTest.Direction = e.Direction;
             runningTest.Status.DelayMode = e.Delay_mode;
@@ -193,7 +193,7 @@ namespace Brain
             PageSystem p = new PageSystem(device, false);
             if (device != null)
             {
-                ((MenuItem)p.ToolbarItems[0]).Clicked += Main_Clicked;
+                p.ToolbarItems[0].Clicked += Main_Clicked;
             }
             else
             {

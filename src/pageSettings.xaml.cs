@@ -51,7 +51,7 @@ namespace Brain
             }
 
             // Attached after the initial selection for the same reason as the language picker.
-            pTemperatureUnit.SelectedIndexChanged += PTemperatureUnit_SelectedIndexChanged1;
+            pTemperatureUnit.SelectedIndexChanged += PTemperatureUnit_SelectedIndexChanged;
 
             // template
             pTemplate.Items.Add(translateExtension.MyGetString("pTemplate1"));
@@ -331,7 +331,7 @@ namespace Brain
         /// <summary>
         /// Index 0 is Celsius and 1 is Fahrenheit, as added in the constructor.
         /// </summary>
-        private void PTemperatureUnit_SelectedIndexChanged1(object sender, EventArgs e)
+        private void PTemperatureUnit_SelectedIndexChanged(object sender, EventArgs e)
         {
             switch (pTemperatureUnit.SelectedIndex)
             {
